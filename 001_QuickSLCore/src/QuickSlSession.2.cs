@@ -430,7 +430,7 @@ public sealed partial class QuickSlSession
         _loginSucceeded = false;
         // Object state is cleared at the start and again after success, so objects from a previous
         // session are never acted on. Interest is not released because no session is active yet.
-        ClearActionObjectState("login start", releaseInterest: false);
+        ClearActionObjectState("login start", log: false);
 
         if (string.IsNullOrWhiteSpace(username))
         {
@@ -506,7 +506,7 @@ public sealed partial class QuickSlSession
                 // The hash is captured only on success, so a caller can store it and pass it as
                 // savedMfaHash on the next login.
                 LastMfaHash = _client.Network.LoginResponseData?.MfaHash;
-                ClearActionObjectState("login complete", releaseInterest: false);
+                ClearActionObjectState("login complete", log: false);
                 StatusChanged?.Invoke($"Logged in as {AvatarName}.");
 
                 if (!string.IsNullOrWhiteSpace(LastMfaHash))
@@ -676,7 +676,7 @@ public sealed partial class QuickSlSession
     {
         // Cleared and released before every refresh, so stale objects from the last scan cannot be
         // picked. The hooks are registered again afterwards.
-        ClearActionObjectState("actions refresh/open", releaseInterest: true);
+        ClearActionObjectState("actions refresh/open", log: true);
         RegisterObjectUpdateHooks();
 
         var byId = new Dictionary<string, QuickWorldObjectInfo>(StringComparer.OrdinalIgnoreCase);
@@ -729,7 +729,7 @@ public sealed partial class QuickSlSession
 
     public Task<QuickWorldActionResult> TouchWorldObjectAsync(QuickWorldObjectInfo obj)
     {
-        return Task.FromResult(BuildWorldActionDiagnostic(obj, requestSit: false));
+        return Task.FromResult(BuildWorldActionDiagnostic(obj, wantSit: false));
     }
 
     public Task<QuickWorldActionResult> StandAvatarAsync()

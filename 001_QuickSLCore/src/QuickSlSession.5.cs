@@ -10,7 +10,6 @@ using System.Reflection;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using LibreMetaverse;
 
 namespace QuickSL.Core
 {
@@ -258,7 +257,7 @@ namespace QuickSL.Core
                 return;
 
             var id = GetStaticStringMember(entry, "AgentID", "AgentId", "AvatarID", "AvatarId", "ID", "Id", "UUID", "Uuid");
-            if (!LooksLikeUuidStatic(id))
+            if (!LooksLikeUuid(id))
                 return;
 
             var first = GetStaticStringMember(entry, "FirstName", "First", "GivenName");
@@ -306,7 +305,7 @@ namespace QuickSL.Core
         {
             var name = GetStaticStringMember(entry, "ObjectName", "Name", "LocalName");
             name = CleanDisplayName(name ?? string.Empty);
-            if (!string.IsNullOrWhiteSpace(name) && !LooksLikeUuidStatic(name))
+            if (!string.IsNullOrWhiteSpace(name) && !LooksLikeUuid(name))
                 return name;
 
             foreach (var propertyName in new[] { "Properties", "ObjectProperties", "ObjectPropertiesData", "ObjectData", "PropertiesData" })
@@ -317,7 +316,7 @@ namespace QuickSL.Core
 
                 name = GetStaticStringMember(value, "Name", "ObjectName", "LocalName");
                 name = CleanDisplayName(name ?? string.Empty);
-                if (!string.IsNullOrWhiteSpace(name) && !LooksLikeUuidStatic(name))
+                if (!string.IsNullOrWhiteSpace(name) && !LooksLikeUuid(name))
                     return name;
             }
 
@@ -328,7 +327,7 @@ namespace QuickSL.Core
         {
             var description = GetStaticStringMember(entry, "Description", "Desc", "ObjectDescription", "ItemDescription");
             description = CleanDisplayName(description ?? string.Empty);
-            if (!string.IsNullOrWhiteSpace(description) && !LooksLikeUuidStatic(description))
+            if (!string.IsNullOrWhiteSpace(description) && !LooksLikeUuid(description))
                 return description;
 
             foreach (var propertyName in new[] { "Properties", "ObjectProperties", "ObjectPropertiesData", "ObjectData", "PropertiesData" })
@@ -339,7 +338,7 @@ namespace QuickSL.Core
 
                 description = GetStaticStringMember(value, "Description", "Desc", "ObjectDescription", "ItemDescription");
                 description = CleanDisplayName(description ?? string.Empty);
-                if (!string.IsNullOrWhiteSpace(description) && !LooksLikeUuidStatic(description))
+                if (!string.IsNullOrWhiteSpace(description) && !LooksLikeUuid(description))
                     return description;
             }
 
@@ -512,13 +511,13 @@ namespace QuickSL.Core
 
             var id = GetStaticStringMember(entry, "ID", "Id", "UUID", "Uuid", "AgentID", "AgentId", "AvatarID", "AvatarId");
             // The user's own agent id is excluded from the nearby list.
-            if (!LooksLikeUuidStatic(id) || IsSelfAgentId(id))
+            if (!LooksLikeUuid(id) || IsSelfAgentId(id))
                 return;
 
             var name = GetStaticStringMember(entry, "Name", "AvatarName", "DisplayName", "LegacyName", "Username", "UserName", "LocalName");
             // A blank or UUID-shaped name falls back to the matching friend's name, and then to
             // the id.
-            if (string.IsNullOrWhiteSpace(name) || LooksLikeUuidStatic(name))
+            if (string.IsNullOrWhiteSpace(name) || LooksLikeUuid(name))
                 name = GetFriends().FirstOrDefault(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase))?.Name ?? id;
 
             results[id] = new QuickAvatarRecipientInfo(id, CleanDisplayName(name), "Nearby");
@@ -621,7 +620,7 @@ namespace QuickSL.Core
             // distance and type fallbacks below can use cached data. The results map is keyed by
             // the trimmed UUID.
             TryRequestObjectDetails(entry, uuid, localId);
-            CacheWorldObjectFromEvent(entry, add: false);
+            CacheWorldObjectFromEvent(entry, requestDetails: false);
             var cached = GetCachedWorldObject(uuid, localId);
 
             var name = GetObjectDisplayName(entry);

@@ -1,5 +1,4 @@
 using OpenMetaverse;
-using OpenMetaverse.Assets;
 using System;
 using System.Buffers;
 using System.Buffers.Binary;
@@ -200,9 +199,9 @@ namespace QuickSL.Core
 
             foreach (var value in values)
             {
-                // Every value is passed through ForceUuid, so nulls and unreadable values collapse
+                // Every value is passed through UuidFromObject, so nulls and unreadable values collapse
                 // together and the seen set dedupes them.
-                var uuid = ForceUuid(value);
+                var uuid = UuidFromObject(value);
                 var key = uuid.ToString();
                 if (!seen.Add(key))
                     continue;
@@ -308,8 +307,8 @@ namespace QuickSL.Core
             // Falls back to the asset type, then to the CLR type name, so Type is never blank.
             if (string.IsNullOrWhiteSpace(type))
                 type = item.AssetType.ToString();
-            var description = GetStringMember(item, "Description") ?? string.Empty;
-            var asset = GetStringMember(item, "AssetUUID", "AssetID", "AssetId") ?? string.Empty;
+            var description = GetStaticStringMember(item, "Description") ?? string.Empty;
+            var asset = GetStaticStringMember(item, "AssetUUID", "AssetID", "AssetId") ?? string.Empty;
             results[item.UUID.ToString()] = new QuickInventoryItemInfo(
                 item.UUID.ToString(),
                 item.ParentUUID == UUID.Zero ? "" : item.ParentUUID.ToString(),
@@ -330,7 +329,7 @@ namespace QuickSL.Core
             var rows = new List<string>();
             foreach (var name in new[] { "AssetType", "InventoryType", "CreatorID", "OwnerID", "GroupID", "Permissions", "SalePrice", "Flags", "CreationDate" })
             {
-                var value = GetStringMember(item, name);
+                var value = GetStaticStringMember(item, name);
                 if (!string.IsNullOrWhiteSpace(value))
                     rows.Add(name + ": " + value);
             }

@@ -9,8 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using OpenMetaverse;
 using OpenMetaverse.Packets;
-using OpenMetaverse.Assets;
-using OpenMetaverse.StructuredData;
 
 namespace QuickSL.Core;
 
@@ -62,12 +60,12 @@ public sealed partial class QuickSlSession
     {
         // Each field falls back to the cached item when the source is null or has no matching
         // member. The member names are tried in the order listed.
-        var name = GetStringMember(source, "Name", "ItemName", "DisplayName") ?? fallback.Name;
-        var id = GetStringMember(source, "UUID", "ID", "ItemID", "ItemId") ?? fallback.Id;
-        var parentId = GetStringMember(source, "ParentUUID", "ParentID", "ParentId", "ParentFolderID") ?? fallback.ParentId;
-        var assetId = GetStringMember(source, "AssetUUID", "AssetID", "AssetId") ?? fallback.AssetId;
-        var description = GetStringMember(source, "Description") ?? fallback.Description;
-        var type = GetStringMember(source, "InventoryType", "AssetType", "Type", "FolderType") ?? fallback.Type;
+        var name = GetStaticStringMember(source, "Name", "ItemName", "DisplayName") ?? fallback.Name;
+        var id = GetStaticStringMember(source, "UUID", "ID", "ItemID", "ItemId") ?? fallback.Id;
+        var parentId = GetStaticStringMember(source, "ParentUUID", "ParentID", "ParentId", "ParentFolderID") ?? fallback.ParentId;
+        var assetId = GetStaticStringMember(source, "AssetUUID", "AssetID", "AssetId") ?? fallback.AssetId;
+        var description = GetStaticStringMember(source, "Description") ?? fallback.Description;
+        var type = GetStaticStringMember(source, "InventoryType", "AssetType", "Type", "FolderType") ?? fallback.Type;
 
         var itemDetails = new List<string>();
 
@@ -77,7 +75,7 @@ public sealed partial class QuickSlSession
                     "CreationDate", "CreatorID", "OwnerID", "GroupID"
                  })
         {
-            var value = GetStringMember(source, memberName);
+            var value = GetStaticStringMember(source, memberName);
             if (!string.IsNullOrWhiteSpace(value))
                 itemDetails.Add(memberName + ": " + value);
         }
@@ -102,8 +100,8 @@ public sealed partial class QuickSlSession
             ParentId: parentId,
             AssetId: assetId,
             Description: description,
-            ItemDetails: string.Join("\n", itemDetails.Distinct()),
-            ContentPreview: message,
+            Details: string.Join("\n", itemDetails.Distinct()),
+            PreviewText: message,
             PreviewImageBytes: previewImageBytes,
             PreviewImageFormat: previewImageFormat);
     }
@@ -526,10 +524,10 @@ public sealed partial class QuickSlSession
             return;
         }
 
-        var name = GetStringMember(source, "Name", "FolderName", "ItemName", "DisplayName", "PreferredName");
-        var id = GetStringMember(source, "UUID", "ID", "ItemID", "ItemId", "FolderID", "FolderId", "AssetUUID", "AssetID", "AssetId");
-        var parentId = GetStringMember(source, "ParentUUID", "ParentID", "ParentId", "ParentFolderID", "ParentFolderId", "ParentFolderUUID") ?? "";
-        var inventoryTypeName = GetStringMember(source, "InventoryType", "AssetType", "Type", "FolderType") ?? type.Name;
+        var name = GetStaticStringMember(source, "Name", "FolderName", "ItemName", "DisplayName", "PreferredName");
+        var id = GetStaticStringMember(source, "UUID", "ID", "ItemID", "ItemId", "FolderID", "FolderId", "AssetUUID", "AssetID", "AssetId");
+        var parentId = GetStaticStringMember(source, "ParentUUID", "ParentID", "ParentId", "ParentFolderID", "ParentFolderId", "ParentFolderUUID") ?? "";
+        var inventoryTypeName = GetStaticStringMember(source, "InventoryType", "AssetType", "Type", "FolderType") ?? type.Name;
 
         var isFolder =
             typeName.Contains("Folder", StringComparison.OrdinalIgnoreCase) ||
@@ -727,12 +725,12 @@ public sealed partial class QuickSlSession
                 }
 
                 var info = new ChatSessionInfo(
-                    Id: tempSessionId,
-                    ShortId: tempSessionShort,
-                    DisplayName: displayName,
-                    SessionTarget: partySessionTarget,
-                    State: "PartyActive",
-                    Source: "chat-session-request");
+                    SessionId: tempSessionId,
+                    ShortSessionId: tempSessionShort,
+                    LastSpeakerName: displayName,
+                    LastSpeakerId: partySessionTarget,
+                    LastDialog: "PartyActive",
+                    LastMessage: "chat-session-request");
 
                 // Stores the session under both the short id and the full id, so lookups by either
                 // form resolve to the same info.
