@@ -745,12 +745,12 @@ public sealed partial class QuickSlSession
             throw new ArgumentException("Message is required.", nameof(message));
         }
 
-        // The key is tried as given first, then trimmed and shortened, so either a full or a short
-        // id finds the session.
+        // The key is tried as given first, then trimmed and cut to the first eight characters, the
+        // key the IM handler stores sessions under, so either a full or a short id finds the session.
         if (!_activeSessions.TryGetValue(shortSessionId, out ChatSessionInfo? session))
         {
             string fullId = shortSessionId.Trim();
-            string shortId = ShortenId(fullId);
+            string shortId = fullId.Length >= 8 ? fullId[..8] : fullId;
             if (!_activeSessions.TryGetValue(shortId, out session))
             {
                 throw new InvalidOperationException("Unknown session '" + shortSessionId + "'. Select a recent IM first.");

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace QuickSL.Core.Tests;
 
-public class LoginTests
+public class LoginTests : GridTest
 {
     [Fact]
     public async Task Login_AcceptsThePasswordRefusesAWrongOneAndAsksForTheMfaCode()

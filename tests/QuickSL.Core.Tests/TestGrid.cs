@@ -13,9 +13,9 @@ namespace QuickSL.Core.Tests;
 /// </summary>
 internal sealed class Probe
 {
-    public const string Ann = "aaaaaaaa-0000-4000-8000-000000000001";
+    public const string Ann = "aaaaaaaa-0da0-4000-8000-000000000001";
     public const string Bob = "bbbbbbbb-0000-4000-8000-000000000001";
-    public const string Cara = "cccccccc-0000-4000-8000-000000000001";
+    public const string Cara = "cccccccc-da00-4000-8000-000000000001";
     public const string Dan = "dddddddd-0000-4000-8000-000000000001";
     public const string Sailors = "99999999-0000-4000-8000-000000000001";
     public const string Gardeners = "99999999-0000-4000-8000-000000000002";
@@ -29,8 +29,11 @@ internal sealed class Probe
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("quicksl-appdata").FullName);
     }
 
+    private static readonly ConcurrentBag<QuickSlSession> Sessions = new();
+
     public Probe()
     {
+        Sessions.Add(Session);
         Session.StatusChanged += Status.Enqueue;
         Session.InstantMessageReceivedDetailed += (key, name, message) => Ims.Enqueue((key, name, message));
         Session.LocalChatReceivedDetailed += (key, name, message, _) => Local.Enqueue((key, name, message));
@@ -55,6 +58,13 @@ internal sealed class Probe
         return probe;
     }
 
+    /// <summary>Ends every session a test logged in, so presence does not leak into the next test.</summary>
+    public static void LogoutAll()
+    {
+        while (Sessions.TryTake(out QuickSlSession? session))
+            session.Logout();
+    }
+
     public static async Task WaitForAsync(Func<bool> condition, int seconds = 10)
     {
         for (var waited = 0; !condition(); waited += 50)
@@ -63,4 +73,9 @@ internal sealed class Probe
             await Task.Delay(50);
         }
     }
+}
+
+public abstract class GridTest : IDisposable
+{
+    public void Dispose() => Probe.LogoutAll();
 }
