@@ -591,8 +591,6 @@ namespace QuickSL.Desktop
                 _recentTargets[LocalKey] = local;
 
                 var cleanMessage = CleanIncomingDisplayMessage(message);
-                cleanMessage = BetterNames.KillLegacyName(cleanMessage);
-                cleanMessage = FormatNameWithLegacy(cleanMessage);
                 cleanMessage = ReplaceSecondLifeMentions(cleanMessage);
                 var line = $"[{DateTime.Now:T}] {cleanFrom}: {cleanMessage}";
                 AddConversationLine(LocalKey, line);
@@ -782,7 +780,7 @@ namespace QuickSL.Desktop
                 // a tab the user closed, then focus it.
                 MarkConversationTabOpen(key);
                 target.HasUnread = false;
-                EnsureConversationTab(target, markUnread: false);
+                EnsureConversationTab(target, unread: false);
                 SelectTarget(target);
 
                 ChatFeed.Items.Add(line);
@@ -817,7 +815,7 @@ namespace QuickSL.Desktop
                         return;
                     }
 
-                    EnsureConversationTab(new ChatTarget(ChatTargetType.Local, "local", "Nearby Chat"), markUnread: true);
+                    EnsureConversationTab(new ChatTarget(ChatTargetType.Local, "local", "Nearby Chat"), unread: true);
                     return;
                 }
                 // Group senders are only cleaned, and everyone else also gets the legacy handle
@@ -845,12 +843,12 @@ namespace QuickSL.Desktop
                     else if (key.StartsWith("group-session:", StringComparison.OrdinalIgnoreCase))
                     {
                         var id = key["group-session:".Length..];
-                        target = new ChatTarget(ChatTargetType.RecentIm, id, cleanFrom);
+                        target = new ChatTarget(ChatTargetType.RecentIm, id, cleanFrom) { IncomingKey = key };
                     }
                     else if (key.StartsWith("group-notice:", StringComparison.OrdinalIgnoreCase))
                     {
                         var id = key["group-notice:".Length..];
-                        target = new ChatTarget(ChatTargetType.RecentIm, id, cleanFrom);
+                        target = new ChatTarget(ChatTargetType.RecentIm, id, cleanFrom) { IncomingKey = key };
                     }
                     else
                     {
@@ -935,7 +933,7 @@ namespace QuickSL.Desktop
 
                 if (_selectedTarget is not null && _selectedTarget.Key.Equals(key, StringComparison.OrdinalIgnoreCase))
                 {
-                    EnsureConversationTab(target, markUnread: false);
+                    EnsureConversationTab(target, unread: false);
                     ChatFeed.Items.Add(line);
                     ChatFeed.ScrollIntoView(line);
                 }
@@ -946,7 +944,7 @@ namespace QuickSL.Desktop
                     if (!IsConversationTabPersistentlyClosed(key))
                     {
                         target.HasUnread = true;
-                        EnsureConversationTab(target, markUnread: true);
+                        EnsureConversationTab(target, unread: true);
                     }
                 }
 

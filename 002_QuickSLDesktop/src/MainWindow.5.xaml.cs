@@ -60,6 +60,19 @@ public partial class MainWindow : Window
 
     private sealed record GroupNoticeDraft(string Subject, string Body);
 
+    /// <summary>
+    /// Palette of the dialogs built in code, as hex colours; the defaults are the dark theme's
+    /// colours.
+    /// </summary>
+    private sealed record QuickSlPaletteSettings(
+        string MutedTextHex = "#96A5AF",
+        string AccentHex = "#80F7FF",
+        string PanelHex = "#111C24",
+        string InputHex = "#0D171E",
+        string TextHex = "#E8F0F7",
+        string BorderHex = "#264E60",
+        string AccentDarkHex = "#2A768C");
+
     private sealed record QuickSlUserSettings(
         string Username = "",
         bool RememberUsername = false,

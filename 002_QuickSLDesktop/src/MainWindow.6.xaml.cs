@@ -15,12 +15,6 @@ namespace QuickSL.Desktop;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record QuickSlHistoryTarget(
-        string Key,
-        string Type,
-        string Id,
-        string DisplayName);
-
     /// <summary>
     /// A chat entry the window can switch to. Type and Id are fixed at construction, while the
     /// name, online state and unread flag may change later.
@@ -42,11 +36,17 @@ public partial class MainWindow : Window
         public bool HasUnread { get; set; }
 
         /// <summary>
+        /// The incoming conversation key, for recent IMs the core routes under a key of their own
+        /// ("group-session:", "group-notice:"), so the tab and the stored lines share it.
+        /// </summary>
+        public string? IncomingKey { get; init; }
+
+        /// <summary>
         /// Keys combine a type prefix with the Id so a friend and a group with the same Id stay
         /// distinct. Contacts and Local ignore Id, so every target of those types shares one key.
         /// </summary>
         public string Key =>
-            Type switch
+            IncomingKey ?? Type switch
             {
                 ChatTargetType.Contacts => "mode:contacts",
                 ChatTargetType.RecentIm => "recent:" + Id,
@@ -67,14 +67,17 @@ public partial class MainWindow : Window
         Friend,
         Group,
         RecentIm,
-        Local
+        Local,
+        Status,
+        Radar
     }
         
     /// <summary>
     /// Builds and shows a modal dialog for writing a group notice. The window only closes from
-    /// Cancel, Escape, or a Send that passes validation.
+    /// Cancel, Escape, or a Send that passes validation; only that Send returns a draft, and every
+    /// other close returns null.
     /// </summary>
-    private void ShowGroupNoticeDialog()
+    private GroupNoticeDraft? ShowGroupNoticeDraftDialog(string groupName)
 {
     // WPF only allows AllowsTransparency together with WindowStyle.None. That is why this window
     // has no system chrome and provides its own drag and close handling.
@@ -122,7 +125,7 @@ public partial class MainWindow : Window
 
     var title = new TextBlock
     {
-        Text = "Send Group Notice",
+        Text = "Send Group Notice: " + groupName,
         Foreground = textBrush,
         FontSize = 20,
         FontWeight = FontWeights.SemiBold,
@@ -237,7 +240,7 @@ public partial class MainWindow : Window
         // rather than the length one.
         if (string.IsNullOrWhiteSpace(subjectBox.Text) || string.IsNullOrWhiteSpace(bodyBox.Text))
         {
-            MessageBox.Show(dialog, "Subject and message are required.", "Group Notice", MessageBoxButton.OK, MessageBoxImage.Warning);
+            System.Windows.MessageBox.Show(dialog, "Subject and message are required.", "Group Notice", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -245,7 +248,7 @@ public partial class MainWindow : Window
         // and the check always agree.
         if (combined > 510)
         {
-            MessageBox.Show(dialog, "Subject + message must be 510 characters or less.", "Group Notice", MessageBoxButton.OK, MessageBoxImage.Warning);
+            System.Windows.MessageBox.Show(dialog, "Subject + message must be 510 characters or less.", "Group Notice", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -302,5 +305,6 @@ public partial class MainWindow : Window
 
     // ShowDialog blocks until the dialog closes, and its Owner keeps it centred over this window.
     dialog.ShowDialog();
+    return accepted ? new GroupNoticeDraft(subjectBox.Text, bodyBox.Text) : null;
 }
 }

@@ -13,6 +13,65 @@ namespace QuickSL.Desktop;
 
 public partial class MainWindow : Window
 {
+    /// <summary>
+    /// The key the core raises nearby chat under; status lines are kept under their own key, which
+    /// is never written to disk.
+    /// </summary>
+    private const string LocalKey = "local:local";
+    private const string StatusKey = "status:status";
+
+    private readonly QuickSlSession _session = new();
+    private readonly QuickSlPaletteSettings _settings = new();
+
+    private readonly Dictionary<string, ListBoxItem> _conversationTabItems = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, ChatTarget> _recentTargets = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, List<string>> _conversationLines = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, int> _historyLoadedCounts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _lastSentByConversation = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _closedGroupConversationKeys = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _radarKnownNearbyAvatars = new(StringComparer.OrdinalIgnoreCase);
+
+    private ChatTarget? _selectedTarget;
+    private bool _suppressConversationTabSelection;
+    private bool _radarActive;
+    private bool _friendsModeActive = true;
+    private Brush _themeTextBrush = NormalTextBrush;
+    private Brush _themeMutedTextBrush = new SolidColorBrush(Color.FromRgb(150, 165, 175));
+
+    private readonly DispatcherTimer _radarTimer = new() { Interval = TimeSpan.FromSeconds(60) };
+    private InventoryWindow? _inventoryWindow;
+
+    /// <summary>
+    /// The trusted-device hash from the last verified login, sent with the next login so the grid
+    /// can skip the verification code.
+    /// </summary>
+    private string? _savedMfaHash;
+
+    private DateTime _lastSuppressedLocalSoundStatusUtc;
+    private DateTime _lastLocalObjectSoundUtc;
+    private DateTime _lastLocalAvatarSoundUtc;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+
+        _session.StatusChanged += OnStatusChanged;
+        _session.InstantMessageReceivedDetailed += OnInstantMessageReceivedDetailed;
+        _session.LocalChatReceivedDetailed += OnLocalChatReceivedDetailed;
+        _session.BalanceChanged += OnBalanceChanged;
+        _session.MoneyReceivedDetailed += OnMoneyReceivedDetailed;
+        _session.InventoryConversationLine += OnInventoryConversationLine;
+        _radarTimer.Tick += RadarTimer_Tick;
+
+        EnsureConversationTab(new ChatTarget(ChatTargetType.Contacts, "contacts", "Contacts"), unread: false);
+        SelectTarget(new ChatTarget(ChatTargetType.Local, "local", "Nearby Chat"));
+        SetLoginUiBusy(false);
+        LoadUserSettings();
+
+        // Themes colour the visual tree, which exists only once the window is loaded.
+        Loaded += (_, _) => ApplySavedTheme();
+    }
+
     private void ResetTextForDarkTheme()
     {
         var text = BrushFrom(Color.FromRgb(232, 240, 247));
@@ -61,6 +120,93 @@ public partial class MainWindow : Window
             Color.FromRgb(216, 164, 132), Color.FromRgb(218, 188, 206), Color.FromRgb(112, 70, 100),
             Color.FromRgb(176, 84, 64));
         SaveThemeName("Light Dusk");
+    }
+
+    private void DarkThemeButton_Click(object sender, RoutedEventArgs e)
+    {
+        ApplyTheme("Dark",
+            Color.FromRgb(42, 118, 140), Color.FromRgb(38, 78, 96), Color.FromRgb(128, 247, 255),
+            Color.FromRgb(128, 247, 255));
+        SaveThemeName("Dark");
+    }
+
+    /// <summary>
+    /// Applies the theme named in ThemeSettingsPath; a missing or unknown name gives the dark
+    /// theme.
+    /// </summary>
+    private void ApplySavedTheme()
+    {
+        var name = "";
+
+        try
+        {
+            if (File.Exists(ThemeSettingsPath))
+                name = File.ReadAllText(ThemeSettingsPath).Trim();
+        }
+        catch { }
+
+        switch (name)
+        {
+            case "Light Pastel":
+                LightPastelThemeButton_Click(this, new RoutedEventArgs());
+                break;
+            case "Light Dusk":
+                LightDuskThemeButton_Click(this, new RoutedEventArgs());
+                break;
+            default:
+                DarkThemeButton_Click(this, new RoutedEventArgs());
+                break;
+        }
+    }
+
+    private static void SaveThemeName(string name)
+    {
+        try
+        {
+            Directory.CreateDirectory(SettingsFolder);
+            File.WriteAllText(ThemeSettingsPath, name);
+        }
+        catch { }
+    }
+
+    /// <summary>
+    /// Replaces the application-level brushes, so every style that reads them through
+    /// DynamicResource follows the theme.
+    /// </summary>
+    private static void UpdateAppThemeResources(params (string Key, Brush Brush)[] resources)
+    {
+        foreach (var (key, brush) in resources)
+            Application.Current.Resources[key] = brush;
+    }
+
+    private static SolidColorBrush BrushFrom(Color color)
+    {
+        return new SolidColorBrush(color);
+    }
+
+    /// <summary>
+    /// Reads "#RRGGBB" (or any colour text WPF understands); anything unreadable gives the
+    /// fallback brush.
+    /// </summary>
+    private static Brush BrushFromHex(string hex, Brush fallback)
+    {
+        try
+        {
+            return BrushFrom((Color)ColorConverter.ConvertFromString(hex));
+        }
+        catch
+        {
+            return fallback;
+        }
+    }
+
+    /// <summary>
+    /// Linear mix of two colours: amount 0 gives the first, 1 the second, 0.25 a quarter of the way.
+    /// </summary>
+    private static Color Blend(Color from, Color to, double amount)
+    {
+        byte Mix(byte a, byte b) => (byte)Math.Round(a + (b - a) * amount);
+        return Color.FromRgb(Mix(from.R, to.R), Mix(from.G, to.G), Mix(from.B, to.B));
     }
 
     /// <summary>
