@@ -66,7 +66,7 @@ public class InventoryTests : GridTest
         Assert.Contains($"FRIEND: online=True id={Probe.Bob} name=Bob Tester", report);
         Assert.Contains($"GROUP: id={Probe.Sailors} name=Test Sailors", report);
         Assert.Contains($"INV: folder=True type=InventoryFolder id=aaaaf00f-0000-4000-8000-000000000002 parent={AnnRoot} name=Notecards", report);
-        Assert.Contains("InventoryAPIv3: http://127.0.0.1:", report);
+        Assert.Contains("InventoryAPIv3: http://localhost:", report);
         Assert.Contains("GET /category/root -> HTTP 200", report);
     }
 

@@ -1,5 +1,6 @@
-// Stand-in grid: the capability server, a small HTTP server on 127.0.0.1 (a free port, started when
-// first needed). It serves each logged-in client's seed capability and, behind it, InventoryAPIv3
+// Stand-in grid: the capability server, a small HTTP server on the loopback address (a free port,
+// started when first needed), named localhost, the one prefix Windows lets a plain user listen on.
+// It serves each logged-in client's seed capability and, behind it, InventoryAPIv3
 // (that agent's inventory as LLSD) and ChatSessionRequest ("start conference").
 using System.Net;
 using System.Net.Sockets;
@@ -28,7 +29,7 @@ internal static class CapabilityServer
                     probe.Start();
                     int port = ((IPEndPoint)probe.LocalEndpoint).Port;
                     probe.Stop();
-                    var baseUri = new Uri($"http://127.0.0.1:{port}/");
+                    var baseUri = new Uri($"http://localhost:{port}/");
                     s_listener = new HttpListener();
                     s_listener.Prefixes.Add(baseUri.ToString());
                     s_listener.Start();
