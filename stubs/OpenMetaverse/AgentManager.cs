@@ -10,7 +10,6 @@ public sealed class InstantMessage
 {
     public UUID FromAgentID;
     public string FromAgentName = string.Empty;
-    public UUID ToAgentID;
     public string Message = string.Empty;
     public InstantMessageDialog Dialog;
     public UUID IMSessionID;
@@ -19,14 +18,9 @@ public sealed class InstantMessage
 
 public sealed class InstantMessageEventArgs : EventArgs
 {
-    public InstantMessageEventArgs(InstantMessage im, Simulator? simulator)
-    {
-        IM = im;
-        Simulator = simulator;
-    }
+    public InstantMessageEventArgs(InstantMessage im) => IM = im;
 
     public InstantMessage IM { get; }
-    public Simulator? Simulator { get; }
 }
 
 public sealed class ChatEventArgs : EventArgs
@@ -91,7 +85,6 @@ public sealed class AgentManager
         {
             FromAgentID = AgentID,
             FromAgentName = fromName,
-            ToAgentID = target,
             Message = message,
             Dialog = dialog,
             IMSessionID = imSessionID,
@@ -132,13 +125,12 @@ public sealed class AgentManager
         {
             FromAgentID = AgentID,
             FromAgentName = Name,
-            ToAgentID = targetID,
             Message = message,
             Dialog = dialog,
             IMSessionID = UUID.Combine(AgentID, targetID)
         }, throwWhenAbsent: true);
 
-    internal void RaiseIm(InstantMessage im) => IM?.Invoke(this, new InstantMessageEventArgs(im, _client.Network.CurrentSim));
+    internal void RaiseIm(InstantMessage im) => IM?.Invoke(this, new InstantMessageEventArgs(im));
 
     internal void RaiseChat(string fromName, string message) =>
         ChatFromSimulator?.Invoke(this, new ChatEventArgs(fromName, message, ChatSourceType.Agent));

@@ -67,14 +67,9 @@ public sealed class LoginResponseData
 
 public sealed class PacketReceivedEventArgs : EventArgs
 {
-    public PacketReceivedEventArgs(Packet packet, Simulator? simulator)
-    {
-        Packet = packet;
-        Simulator = simulator;
-    }
+    public PacketReceivedEventArgs(Packet packet) => Packet = packet;
 
     public Packet Packet { get; }
-    public Simulator? Simulator { get; }
 }
 
 public sealed class NetworkManager
@@ -127,7 +122,7 @@ public sealed class NetworkManager
         lock (_callbacks)
             matching = _callbacks.Where(c => c.Type == packet.Type).Select(c => c.Callback).ToList();
         foreach (var callback in matching)
-            callback(this, new PacketReceivedEventArgs(packet, CurrentSim));
+            callback(this, new PacketReceivedEventArgs(packet));
     }
 }
 

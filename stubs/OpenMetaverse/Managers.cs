@@ -147,26 +147,16 @@ public sealed class Primitive
 
 public sealed class PrimEventArgs : EventArgs
 {
-    internal PrimEventArgs(Primitive prim, Simulator simulator)
-    {
-        Prim = prim;
-        Simulator = simulator;
-    }
+    internal PrimEventArgs(Primitive prim) => Prim = prim;
 
     public Primitive Prim { get; }
-    public Simulator Simulator { get; }
 }
 
 public sealed class ObjectPropertiesEventArgs : EventArgs
 {
-    internal ObjectPropertiesEventArgs(ObjectProperties properties, Simulator simulator)
-    {
-        Properties = properties;
-        Simulator = simulator;
-    }
+    internal ObjectPropertiesEventArgs(ObjectProperties properties) => Properties = properties;
 
     public ObjectProperties Properties { get; }
-    public Simulator Simulator { get; }
 }
 
 public sealed class ObjectManager
@@ -180,12 +170,12 @@ public sealed class ObjectManager
         if (!simulator.ObjectsPrimitives.TryGetValue(localID, out Primitive? prim))
             throw new ArgumentException($"No object with local id {localID} in {simulator.Name}.", nameof(localID));
         prim.Properties = StandInGrid.PropertiesOf(simulator.Name, prim.ID);
-        ObjectProperties?.Invoke(this, new ObjectPropertiesEventArgs(prim.Properties, simulator));
+        ObjectProperties?.Invoke(this, new ObjectPropertiesEventArgs(prim.Properties));
     }
 
     internal void RaiseObjectUpdates(Simulator simulator)
     {
         foreach (Primitive prim in simulator.ObjectsPrimitives.Values)
-            ObjectUpdate?.Invoke(this, new PrimEventArgs(prim, simulator));
+            ObjectUpdate?.Invoke(this, new PrimEventArgs(prim));
     }
 }

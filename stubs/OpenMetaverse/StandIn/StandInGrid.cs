@@ -257,7 +257,6 @@ internal static class StandInGrid
             {
                 FromAgentID = account.Id,
                 FromAgentName = account.Name,
-                ToAgentID = groupId,
                 Message = notice.Subject + "|" + notice.Message,
                 Dialog = InstantMessageDialog.GroupNotice,
                 IMSessionID = groupId,
