@@ -34,6 +34,7 @@ public class MessagingTests : GridTest
 
         await ann.Session.SendDirectMessageAsync(Probe.Bob, "hello bob");
         await ann.Session.SendInstantMessageByIdAsync(Probe.Bob, "still there?");
+        await Probe.WaitForAsync(() => bob.Ims.Count == 2);
 
         Assert.Equal(new[] { ("friend:" + Probe.Ann, "Ann Tester", "hello bob"), ("friend:" + Probe.Ann, "Ann Tester", "still there?") }, bob.Ims);
     }
@@ -46,6 +47,7 @@ public class MessagingTests : GridTest
         var dan = await Probe.LoginAsync("Dan");
 
         await ann.Session.SendLocalChatAsync("hi all");
+        await Probe.WaitForAsync(() => !ann.Local.IsEmpty && !bob.Local.IsEmpty);
 
         Assert.Contains(("local:local", "Ann Tester", "hi all"), ann.Local);
         Assert.Contains(("local:local", "Ann Tester", "hi all"), bob.Local);
@@ -60,6 +62,7 @@ public class MessagingTests : GridTest
         bob.Session.RequestJoinKnownGroupChats();
 
         await ann.Session.SendGroupMessageAsync(Probe.Sailors, "ahoy");
+        await Probe.WaitForAsync(() => !ann.Ims.IsEmpty && !bob.Ims.IsEmpty);
 
         var expected = ("group:" + Probe.Sailors, "Test Sailors", "Ann Tester: ahoy");
         Assert.Contains(expected, bob.Ims);
@@ -73,9 +76,11 @@ public class MessagingTests : GridTest
         var bob = await Probe.LoginAsync("Bob");
         bob.Session.RequestJoinKnownGroupChats();
         await ann.Session.SendGroupMessageAsync(Probe.Sailors, "who sails on Saturday?");
+        await Probe.WaitForAsync(() => !bob.Ims.IsEmpty);
         string key = bob.Ims.Single().Key;
 
         await bob.Session.SendSessionMessageAsync(key["group:".Length..], "aye");
+        await Probe.WaitForAsync(() => ann.Ims.Any(m => m.Message.Contains("aye")));
 
         Assert.Contains((key, "Test Sailors", "Bob Tester: aye"), ann.Ims);
     }
@@ -90,6 +95,7 @@ public class MessagingTests : GridTest
         var party = await ann.Session.StartPartyChatAsync(new[] { Probe.Bob, Probe.Cara }, new[] { "Bob Tester", "Cara Tester" });
         Assert.True(party.Success, party.Message);
         await ann.Session.SendSessionMessageAsync(party.ShortSessionId, "party time");
+        await Probe.WaitForAsync(() => !bob.Ims.IsEmpty && !cara.Ims.IsEmpty);
 
         var bobLine = Assert.Single(bob.Ims);
         Assert.Equal("group-session:" + party.SessionId, bobLine.Key);
@@ -97,6 +103,7 @@ public class MessagingTests : GridTest
         Assert.Equal("Ann Tester: party time", bobLine.Message);
 
         await cara.Session.SendSessionMessageAsync(bobLine.Key["group-session:".Length..], "count me in");
+        await Probe.WaitForAsync(() => ann.Ims.Any(m => m.Message.Contains("count me in")));
 
         Assert.Contains(("recent:" + party.ShortSessionId, "Cara Tester: count me in"), ann.Ims.Select(m => (m.Key, m.Message)));
     }
@@ -110,6 +117,7 @@ public class MessagingTests : GridTest
         var result = await ann.Session.SendGroupNoticeAsync(Probe.Sailors, "Regatta", "Saturday at noon");
 
         Assert.True(result.Success, result.Message);
+        await Probe.WaitForAsync(() => !bob.Ims.IsEmpty);
         var notice = Assert.Single(bob.Ims);
         Assert.Equal(("group:" + Probe.Sailors, "Test Sailors"), (notice.Key, notice.Name));
         Assert.Equal("[group notice] Group Notice from Test Sailors, sent by Ann Tester: Regatta\nSaturday at noon", notice.Message);
@@ -125,6 +133,7 @@ public class MessagingTests : GridTest
         bob.Self.InstantMessage("Bob Tester", new UUID(Probe.Ann), "Picnic Basket", UUID.Random(), InstantMessageDialog.InventoryOffered,
             InstantMessageOnline.Online, Vector3.Zero, UUID.Zero, new byte[] { 6, 1, 2, 3 });
         bob.Network.Logout();
+        await Probe.WaitForAsync(() => !ann.InventoryLines.IsEmpty);
 
         var line = Assert.Single(ann.InventoryLines);
         Assert.Equal(("friend:" + Probe.Bob, "Bob Tester"), (line.Key, line.Name));

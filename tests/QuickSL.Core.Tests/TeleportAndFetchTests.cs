@@ -57,6 +57,7 @@ public class TeleportAndFetchTests : GridTest
 
         Assert.True(offer.Success, offer.Message);
         Assert.True(request.Success, request.Message);
+        await Probe.WaitForAsync(() => !ann.Ims.IsEmpty && !bob.Ims.IsEmpty);
         Assert.Contains(("Ann Tester", "Join me at the harbor"), bob.Ims.Select(m => (m.Name, m.Message)));
         Assert.Contains(("Bob Tester", "Bob Tester asks Ann Tester for a teleport."), ann.Ims.Select(m => (m.Name, m.Message)));
         Assert.False(offline.Success);

@@ -18,8 +18,19 @@ internal static class StandInGrid
     private static readonly TimeSpan SitResponseDelay = TimeSpan.FromMilliseconds(100);
     private static WorldFile? s_world;
     private static uint s_lastAvatarLocalId;
+    private static Task s_deliveries = Task.CompletedTask;
 
     private static WorldFile World => s_world ??= WorldFile.Load();
+
+    /// <summary>
+    /// What one client sends reaches the others after the sending call has returned, one delivery
+    /// after another in the order sent, as over a network.
+    /// </summary>
+    private static void Deliver(List<GridClient> recipients, Action<GridClient> raise)
+    {
+        lock (Gate)
+            s_deliveries = s_deliveries.ContinueWith(_ => recipients.ForEach(raise), TaskScheduler.Default);
+    }
 
     internal static bool Login(GridClient client, LoginParams login)
     {
@@ -188,8 +199,7 @@ internal static class StandInGrid
 
         if (recipients.Count == 0 && throwWhenAbsent)
             throw new InvalidOperationException($"Avatar {target} is not online.");
-        foreach (GridClient recipient in recipients)
-            recipient.Self.RaiseIm(im);
+        Deliver(recipients, recipient => recipient.Self.RaiseIm(im));
     }
 
     internal static void JoinGroupChat(GridClient client, UUID groupId)
@@ -229,8 +239,7 @@ internal static class StandInGrid
             }
         }
 
-        foreach (GridClient recipient in recipients)
-            recipient.Self.RaiseIm(im);
+        Deliver(recipients, recipient => recipient.Self.RaiseIm(im));
     }
 
     internal static UUID StartConference(GridClient caller, IReadOnlyCollection<UUID> invitees)
@@ -265,8 +274,7 @@ internal static class StandInGrid
             recipients = Online.Keys.Where(c => IsMember(group, c.Network.Account)).ToList();
         }
 
-        foreach (GridClient recipient in recipients)
-            recipient.Self.RaiseIm(im);
+        Deliver(recipients, recipient => recipient.Self.RaiseIm(im));
     }
 
     /// <summary>Channel 0 reaches everyone in the region, the speaker included; nothing listens on other channels.</summary>
@@ -280,8 +288,8 @@ internal static class StandInGrid
             recipients = channel == 0 ? Online.Keys.Where(c => c.Network.CurrentSim?.Name == region).ToList() : new List<GridClient>();
         }
 
-        foreach (GridClient recipient in recipients)
-            recipient.Self.RaiseChat(sender.Self.Name, message);
+        string fromName = sender.Self.Name;
+        Deliver(recipients, recipient => recipient.Self.RaiseChat(fromName, message));
     }
 
     internal static void ReportBalance(GridClient client)
