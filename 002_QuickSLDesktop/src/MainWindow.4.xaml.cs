@@ -511,12 +511,12 @@ namespace QuickSL.Desktop
                     // The friend tab is marked unread only when it is not already the selected
                     // conversation.
                     EnsureConversationTab(friendTarget, _selectedTarget is null || !_selectedTarget.Key.Equals(friendTarget.Key, StringComparison.OrdinalIgnoreCase));
-                    AddConversationLine(friendTarget.Key, line);
 
                     // Selecting the friend tab switches ChatFeed to that conversation before the
-                    // line is added to the feed.
+                    // line is stored and added to the feed.
                     SelectTarget(friendTarget);
 
+                    AddConversationLine(friendTarget.Key, line);
                     ChatFeed.Items.Add(line);
                     ChatFeed.ScrollIntoView(line);
                 }
@@ -775,7 +775,6 @@ namespace QuickSL.Desktop
                 var target = new ChatTarget(ChatTargetType.Friend, id, displayName);
 
                 _recentTargets[key] = target;
-                AddConversationLine(key, line);
                 // Marking the tab open before EnsureConversationTab lets an inventory offer reopen
                 // a tab the user closed, then focus it.
                 MarkConversationTabOpen(key);
@@ -783,6 +782,8 @@ namespace QuickSL.Desktop
                 EnsureConversationTab(target, unread: false);
                 SelectTarget(target);
 
+                // Stored after the selection redrew the conversation, so the feed shows it once.
+                AddConversationLine(key, line);
                 ChatFeed.Items.Add(line);
                 ChatFeed.ScrollIntoView(line);
 

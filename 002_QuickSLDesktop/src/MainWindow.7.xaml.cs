@@ -14,9 +14,9 @@ namespace QuickSL.Desktop;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Makes a target the current one: the contacts target shows the Contacts panel, every other
-    /// target the chat panel with its conversation. Its tab is selected (and reopened if the user
-    /// had closed it) and its unread mark cleared.
+    /// Makes a target the current one: the contacts target shows the Contacts panel with no message
+    /// input, every other target the chat panel with its conversation and the input. Its tab is
+    /// selected (and reopened if the user had closed it) and its unread mark cleared.
     /// </summary>
     private void SelectTarget(ChatTarget target)
     {
@@ -33,11 +33,13 @@ public partial class MainWindow : Window
         {
             ChatPanel.Visibility = Visibility.Collapsed;
             ContactsPanel.Visibility = Visibility.Visible;
+            InputPanelChrome.Visibility = Visibility.Collapsed;
         }
         else
         {
             ContactsPanel.Visibility = Visibility.Collapsed;
             ChatPanel.Visibility = Visibility.Visible;
+            InputPanelChrome.Visibility = Visibility.Visible;
             ShowConversation(target);
         }
 
