@@ -37,18 +37,16 @@ public sealed class ChatEventArgs : EventArgs
     public ChatSourceType SourceType { get; }
 }
 
-/// <summary>The one money event's args: the balance, whether the transaction went through, and its text.</summary>
+/// <summary>The one money event's args: the balance and the transaction's text.</summary>
 public sealed class MoneyBalanceReplyEventArgs : EventArgs
 {
-    public MoneyBalanceReplyEventArgs(int balance, bool success, string description)
+    public MoneyBalanceReplyEventArgs(int balance, string description)
     {
         Balance = balance;
-        Success = success;
         Description = description;
     }
 
     public int Balance { get; }
-    public bool Success { get; }
     public string Description { get; }
 }
 
@@ -69,9 +67,8 @@ public sealed class AgentManager
 
     /// <summary>Group chat sessions this client has joined.</summary>
     internal HashSet<UUID> JoinedGroupChats { get; } = new();
-    /// <summary>The object of the last accepted sit request, and the one the avatar sits on.</summary>
+    /// <summary>The object of the last accepted sit request.</summary>
     internal UUID RequestedSitTarget { get; set; }
-    internal UUID SittingOn { get; set; }
 
     public void InstantMessage(UUID target, string message) => InstantMessage(Name, target, message);
 
@@ -135,6 +132,6 @@ public sealed class AgentManager
     internal void RaiseChat(string fromName, string message) =>
         ChatFromSimulator?.Invoke(this, new ChatEventArgs(fromName, message, ChatSourceType.Agent));
 
-    internal void RaiseMoney(int balance, bool success, string description) =>
-        MoneyBalanceReply?.Invoke(this, new MoneyBalanceReplyEventArgs(balance, success, description));
+    internal void RaiseMoney(int balance, string description) =>
+        MoneyBalanceReply?.Invoke(this, new MoneyBalanceReplyEventArgs(balance, description));
 }

@@ -43,8 +43,6 @@ public sealed class LoginParams
     public string FirstName { get; set; } = string.Empty;
     public string LastName { get; set; } = string.Empty;
     public string Password { get; set; } = string.Empty;
-    public string Channel { get; set; } = string.Empty;
-    public string Version { get; set; } = string.Empty;
     public string Start { get; set; } = "last";
     public bool MfaEnabled { get; set; }
     public string Token { get; set; } = string.Empty;
@@ -89,7 +87,7 @@ public sealed class NetworkManager
     internal StandIn.AccountDef? Account { get; set; }
 
     public LoginParams DefaultLoginParams(string firstName, string lastName, string password, string channel, string version) =>
-        new() { FirstName = firstName, LastName = lastName, Password = password, Channel = channel, Version = version };
+        new() { FirstName = firstName, LastName = lastName, Password = password };
 
     public bool Login(LoginParams loginParams) => StandIn.StandInGrid.Login(_client, loginParams);
 
@@ -107,9 +105,6 @@ public sealed class NetworkManager
         {
             case AgentSitPacket:
                 _client.Self.Sit();
-                break;
-            case AgentRequestSitPacket request:
-                _client.Self.RequestSit(request.TargetObject.TargetID, request.TargetObject.Offset);
                 break;
             default:
                 throw new NotSupportedException("The stand-in grid does not handle " + packet.Type + " packets.");

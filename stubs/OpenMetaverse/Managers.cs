@@ -69,18 +69,16 @@ public sealed class GroupManager
 
 public sealed class AgentSearchData
 {
-    internal AgentSearchData(UUID agentId, string firstName, string lastName, bool online)
+    internal AgentSearchData(UUID agentId, string firstName, string lastName)
     {
         AgentID = agentId;
         FirstName = firstName;
         LastName = lastName;
-        Online = online;
     }
 
     public UUID AgentID { get; }
     public string FirstName { get; }
     public string LastName { get; }
-    public bool Online { get; }
 }
 
 public sealed class DirPeopleReplyEventArgs : EventArgs
@@ -101,18 +99,14 @@ public sealed class DirectoryManager
 
 public sealed class Avatar
 {
-    internal Avatar(UUID id, uint localId, string name, Vector3 position)
+    internal Avatar(UUID id, string name)
     {
         ID = id;
-        LocalID = localId;
         Name = name;
-        Position = position;
     }
 
     public UUID ID { get; }
-    public uint LocalID { get; }
     public string Name { get; }
-    public Vector3 Position { get; }
 }
 
 public sealed class ObjectProperties

@@ -1,5 +1,5 @@
 // Replacement for the OpenMetaverse client library: the packets that QuickSL.Core builds, sends or
-// receives, with the blocks it fills. The stand-in grid acts on AgentRequestSit and AgentSit.
+// receives, with the blocks it fills. The stand-in grid acts on AgentSit.
 namespace OpenMetaverse.Packets;
 
 public enum PacketType

@@ -63,10 +63,6 @@ public struct Vector3
 
 public struct Vector3d
 {
-    public double X;
-    public double Y;
-    public double Z;
-
     public static readonly Vector3d Zero = new();
 }
 
@@ -78,15 +74,12 @@ public enum InstantMessageDialog
     GroupNotice,
     InventoryOffered,
     SessionAdd,
-    SessionSend,
-    StartTyping,
-    StopTyping
+    SessionSend
 }
 
 public enum InstantMessageOnline
 {
-    Online,
-    Offline
+    Online
 }
 
 public enum ChatType
@@ -96,8 +89,7 @@ public enum ChatType
 
 public enum ChatSourceType
 {
-    Agent,
-    Object
+    Agent
 }
 
 public enum InventorySortOrder
@@ -107,7 +99,6 @@ public enum InventorySortOrder
 
 public enum FolderType
 {
-    None,
     Root,
     Notecard,
     Texture,

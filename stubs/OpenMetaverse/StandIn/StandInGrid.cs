@@ -126,7 +126,6 @@ internal static class StandInGrid
             client.Self.SessionID = UUID.Zero;
             client.Self.JoinedGroupChats.Clear();
             client.Self.RequestedSitTarget = UUID.Zero;
-            client.Self.SittingOn = UUID.Zero;
         }
     }
 
@@ -169,7 +168,7 @@ internal static class StandInGrid
         {
             string? region = client.Network.CurrentSim?.Name;
             return Online.Where(kv => kv.Key != client && kv.Key.Network.CurrentSim?.Name == region)
-                .ToDictionary(kv => kv.Value.AvatarLocalId, kv => new Avatar(kv.Key.Self.AgentID, kv.Value.AvatarLocalId, kv.Key.Self.Name, kv.Key.Self.SimPosition));
+                .ToDictionary(kv => kv.Value.AvatarLocalId, kv => new Avatar(kv.Key.Self.AgentID, kv.Key.Self.Name));
         }
     }
 
@@ -177,7 +176,7 @@ internal static class StandInGrid
     {
         lock (Gate)
             return World.Accounts.Where(a => a.Name.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase))
-                .Select(a => new AgentSearchData(a.Id, a.FirstName, a.LastName, Online.Keys.Any(c => c.Network.Account == a)))
+                .Select(a => new AgentSearchData(a.Id, a.FirstName, a.LastName))
                 .ToList();
     }
 
@@ -297,7 +296,7 @@ internal static class StandInGrid
         int balance;
         lock (Gate)
             balance = AccountOf(client).Balance;
-        client.Self.RaiseMoney(balance, true, string.Empty);
+        client.Self.RaiseMoney(balance, string.Empty);
     }
 
     internal static void GiveMoney(GridClient payer, UUID target, int amount, string description)
@@ -324,13 +323,13 @@ internal static class StandInGrid
         string reason = string.IsNullOrWhiteSpace(description) ? string.Empty : " for " + description.Trim();
         if (!moved)
         {
-            payer.Self.RaiseMoney(account.Balance, false, $"You could not pay {payee.Name} L${amount}: insufficient funds.");
+            payer.Self.RaiseMoney(account.Balance, $"You could not pay {payee.Name} L${amount}: insufficient funds.");
             return;
         }
 
-        payer.Self.RaiseMoney(account.Balance, true, $"You paid {payee.Name} L${amount}{reason}.");
+        payer.Self.RaiseMoney(account.Balance, $"You paid {payee.Name} L${amount}{reason}.");
         foreach (GridClient client in payeeClients)
-            client.Self.RaiseMoney(payee.Balance, true, $"{account.Name} paid you L${amount}{reason}.");
+            client.Self.RaiseMoney(payee.Balance, $"{account.Name} paid you L${amount}{reason}.");
     }
 
     internal static void Teleport(GridClient client, string regionName, Vector3 position)
@@ -381,7 +380,6 @@ internal static class StandInGrid
             AccountOf(client);
             if (client.Self.RequestedSitTarget == UUID.Zero)
                 throw new InvalidOperationException("No sit target was requested.");
-            client.Self.SittingOn = client.Self.RequestedSitTarget;
         }
     }
 
@@ -391,7 +389,6 @@ internal static class StandInGrid
         {
             AccountOf(client);
             client.Self.RequestedSitTarget = UUID.Zero;
-            client.Self.SittingOn = UUID.Zero;
         }
     }
 
@@ -440,7 +437,6 @@ internal static class StandInGrid
         account.Position = new[] { position.X, position.Y, position.Z };
         client.Self.SimPosition = position;
         client.Self.RequestedSitTarget = UUID.Zero;
-        client.Self.SittingOn = UUID.Zero;
         var sim = new Simulator(client, region, Online[client].SeedCapability);
         client.Network.CurrentSim = sim;
         return sim;
