@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -548,11 +549,12 @@ public sealed partial class QuickSlSession {
                     // Plus signs are turned into spaces before unescaping, so "My+Region" becomes
                     // "My Region".
                     region = Uri.UnescapeDataString(m.Groups["region"].Value.Replace('+', ' '));
-                    // If parsing fails, TryParse sets the out value to 0 rather than keeping the
-                    // 128 default.
-                    _ = float.TryParse(m.Groups["x"].Value, out x);
-                    _ = float.TryParse(m.Groups["y"].Value, out y);
-                    if (m.Groups["z"].Success) _ = float.TryParse(m.Groups["z"].Value, out z);
+                    // Coordinates are read with the invariant culture, since a link writes them with
+                    // a dot whatever the machine's culture. If parsing fails, TryParse sets the out
+                    // value to 0 rather than keeping the 128 default.
+                    _ = float.TryParse(m.Groups["x"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out x);
+                    _ = float.TryParse(m.Groups["y"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out y);
+                    if (m.Groups["z"].Success) _ = float.TryParse(m.Groups["z"].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out z);
 
                     // A blank region counts as failure even when the pattern matched.
                     return !string.IsNullOrWhiteSpace(region);

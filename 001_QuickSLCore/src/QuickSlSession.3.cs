@@ -342,7 +342,7 @@ public sealed partial class QuickSlSession
                 var methods = GetWorldActionMethods(target!, wantSit);
                 foreach (var method in methods)
                 {
-                    var args = BuildWorldActionArguments(method, uuid, localId);
+                    var args = BuildWorldActionArguments(method, uuid, localId, wantSit);
                     if (args is null) continue;
 
                     try
@@ -404,7 +404,7 @@ public sealed partial class QuickSlSession
         {
             // An empty LocalID text means int and uint parameters fall to the default-value or
             // reject branches, so overloads that need a LocalID are skipped.
-            var args = BuildWorldActionArgumentsUuidFirst(method, uuid, string.Empty);
+            var args = BuildWorldActionArgumentsUuidFirst(method, uuid, string.Empty, true);
             if (args is null) continue;
 
             try
@@ -414,10 +414,10 @@ public sealed partial class QuickSlSession
                 // calls.
                 Thread.Sleep(150);
                 TryInvokeParameterlessSit();
-                // Success here is whether the direct sit packets went out, not whether the library
-                // call worked; the library call did not throw either way.
+                // The library call did not throw, so the sit request went out; the message says
+                // whether the direct sit packets went out too.
                 var sent = TrySendDirectSitPackets(uuid);
-                return new QuickWorldActionResult(sent, sent
+                return new QuickWorldActionResult(true, sent
                     ? $"Sent sit request to {label} using UUID/key {ShortenId(uuid)}."
                     : $"Requested sit on {label} using UUID/key {ShortenId(uuid)}, but direct packet fallback failed.");
             }
@@ -463,7 +463,7 @@ public sealed partial class QuickSlSession
         Exception? lastInvokeFailure = null;
         foreach (var method in methods)
         {
-            var args = BuildWorldActionArgumentsUuidFirst(method, uuid, string.Empty);
+            var args = BuildWorldActionArgumentsUuidFirst(method, uuid, string.Empty, false);
             if (args is null) continue;
 
             try
@@ -491,7 +491,7 @@ public sealed partial class QuickSlSession
     /// Builds reflection arguments, returning null when any parameter cannot be filled, so the
     /// overload is skipped. Vectors are zero, bools are true, strings get the UUID text.
     /// </summary>
-    private object[]? BuildWorldActionArgumentsUuidFirst(MethodInfo method, string uuid, string localIdText)
+    private object[]? BuildWorldActionArgumentsUuidFirst(MethodInfo method, string uuid, string localIdText, bool wantSit)
     {
         var parameters = method.GetParameters();
         var args = new object?[parameters.Length];
@@ -499,7 +499,6 @@ public sealed partial class QuickSlSession
         for (var i = 0; i < parameters.Length; i++)
         {
             var p = parameters[i].ParameterType;
-            var name = (parameters[i].Name ?? string.Empty).ToLowerInvariant();
 
             // The UUID check comes first, so a parameter whose type looks like a UUID never falls
             // to the string or enum branches.
@@ -507,7 +506,7 @@ public sealed partial class QuickSlSession
             {
                 var id = TryMakeUuid(uuid);
                 if (id is null) return null;
-                args[i] = id;
+                args[i] = UuidArgumentFor(p, id);
             }
             else if ((p == typeof(uint) || p == typeof(int)) && !string.IsNullOrWhiteSpace(localIdText))
             {
@@ -537,10 +536,9 @@ public sealed partial class QuickSlSession
             }
             else if (p.IsEnum)
             {
-                // Enum values are picked by parameter name: names containing "click" or "touch"
-                // get "Touch", all others "Sit"; if no such member exists, the first declared
-                // value is used.
-                args[i] = GetEnumValue(p, name.Contains("click") || name.Contains("touch") ? "Touch" : "Sit") ?? Enum.GetValues(p).GetValue(0);
+                // Enum values follow the requested action, "Sit" or "Touch"; if no such member
+                // exists, the first declared value is used.
+                args[i] = GetEnumValue(p, wantSit ? "Sit" : "Touch") ?? Enum.GetValues(p).GetValue(0);
             }
             else if (p == typeof(string))
             {
@@ -620,7 +618,7 @@ public sealed partial class QuickSlSession
     /// Unlike the UUID-first builder, int and uint parameters are always parsed from the LocalID
     /// text, so empty or non-numeric text rejects the overload. Strings prefer the UUID.
     /// </summary>
-    private object[]? BuildWorldActionArguments(MethodInfo method, string uuid, string localIdText)
+    private object[]? BuildWorldActionArguments(MethodInfo method, string uuid, string localIdText, bool wantSit)
     {
         var parameters = method.GetParameters();
         var args = new object?[parameters.Length];
@@ -628,13 +626,12 @@ public sealed partial class QuickSlSession
         for (var i = 0; i < parameters.Length; i++)
         {
             var p = parameters[i].ParameterType;
-            var name = (parameters[i].Name ?? string.Empty).ToLowerInvariant();
 
             if (TypeLooksLikeUuid(p))
             {
                 var id = TryMakeUuid(uuid);
                 if (id is null) return null;
-                args[i] = id;
+                args[i] = UuidArgumentFor(p, id);
             }
             else if (p == typeof(uint))
             {
@@ -661,9 +658,8 @@ public sealed partial class QuickSlSession
             }
             else if (p.IsEnum)
             {
-                // Only "click" in a parameter name selects Touch here, so a parameter named for
-                // touch gets the "Sit" lookup.
-                args[i] = GetEnumValue(p, name.Contains("click") ? "Touch" : "Sit") ?? Enum.GetValues(p).GetValue(0);
+                // The requested action picks the enum value, as in the UUID-first builder.
+                args[i] = GetEnumValue(p, wantSit ? "Sit" : "Touch") ?? Enum.GetValues(p).GetValue(0);
             }
             else if (p == typeof(string))
             {

@@ -151,7 +151,7 @@ public sealed partial class QuickSlSession
                     {
                         // The first overload that invokes without throwing wins. Failures are
                         // remembered so the last inner exception message can be reported.
-                        method.Invoke(manager, new object[] { sim, targetUuid });
+                        method.Invoke(manager, new object?[] { sim, UuidArgumentFor(method.GetParameters()[1].ParameterType, targetUuid) });
                         return true;
                     }
                     catch (TargetInvocationException tie)
@@ -232,7 +232,7 @@ public sealed partial class QuickSlSession
 
                         if (TypeLooksLikeUuid(type))
                         {
-                            values[i] = targetUuid;
+                            values[i] = UuidArgumentFor(type, targetUuid);
                             continue;
                         }
 
@@ -450,7 +450,7 @@ public sealed partial class QuickSlSession
                 Exception? lastException = null;
                 foreach (var method in candidates)
                 {
-                    var args = BuildWorldActionArgumentsUuidFirst(method, uuid, string.Empty);
+                    var args = BuildWorldActionArgumentsUuidFirst(method, uuid, string.Empty, true);
                     // A null argument array means the overload's shape is not supported, so the
                     // next candidate is tried.
                     if (args is null)

@@ -122,7 +122,7 @@ namespace QuickSL.Core
 
             // The handler is attached before the search is started, so a reply that arrives at
             // once is not missed. If no usable event is found, or attaching fails, nothing will
-            // complete the task and only cancellation ends the wait.
+            // complete the task and only the timeout or cancellation ends the wait.
             if (peopleEvent?.EventHandlerType != null)
             {
                 try
@@ -140,9 +140,10 @@ namespace QuickSL.Core
             {
                 InvokePeopleSearchMethod(directory, peopleMethod, query);
 
-                // The linked source follows the caller's token only. Cancellation ends the wait
-                // with an empty list rather than an exception.
+                // The linked source follows the caller's token and gives up after 12 seconds.
+                // Either ends the wait with an empty list rather than an exception.
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                timeout.CancelAfter(TimeSpan.FromSeconds(12));
                 using var _ = timeout.Token.Register(() => tcs.TrySetCanceled(timeout.Token));
                 return await tcs.Task.ConfigureAwait(false);
             }

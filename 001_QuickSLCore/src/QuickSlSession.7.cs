@@ -282,7 +282,7 @@ public sealed partial class QuickSlSession
             {
                 // Parameters named owner or agent receive the agent id. If the agent id cannot be
                 // found, they get the folder id instead, so the argument is never null.
-                args[i] = n.Contains("owner") || n.Contains("agent") ? (agentUuid ?? folderUuid) : folderUuid;
+                args[i] = UuidArgumentFor(t, n.Contains("owner") || n.Contains("agent") ? (agentUuid ?? folderUuid) : folderUuid);
                 continue;
             }
 
@@ -353,6 +353,15 @@ public sealed partial class QuickSlSession
                name.EndsWith(".UUID", StringComparison.OrdinalIgnoreCase) ||
                type.Name.Equals("UUID", StringComparison.OrdinalIgnoreCase) ||
                type == typeof(Guid);
+    }
+
+    /// <summary>
+    /// TypeLooksLikeUuid also accepts a plain Guid parameter, which a boxed UUID does not fit, so
+    /// such a parameter gets the same id as a Guid.
+    /// </summary>
+    private static object? UuidArgumentFor(Type parameterType, object? id)
+    {
+        return parameterType == typeof(Guid) && id is not null and not Guid ? Guid.Parse(id.ToString()!) : id;
     }
 
     private static object? TryMakeUuid(string value)

@@ -553,8 +553,9 @@ public sealed partial class QuickSlSession
     }
 
     /// <summary>
-    /// Always returns a new collection built from the input, either an array or a List&lt;UUID&gt;.
-    /// If the list cannot be created, it falls back to an array.
+    /// Always returns a new collection built from the input: an array, a List&lt;UUID&gt;, or, for a
+    /// type a list does not fit, that collection (a HashSet&lt;UUID&gt; for a set interface). If it
+    /// cannot be created, it falls back to an array.
     /// </summary>
     private static object BuildUuidCollectionArgument(Type type, IReadOnlyList<UUID> avatarUuids)
     {
@@ -573,6 +574,10 @@ public sealed partial class QuickSlSession
 
         try
         {
+            // A set or other concrete collection is built from the ids by its own constructor.
+            if (!type.IsAssignableFrom(typeof(List<UUID>)))
+                return Activator.CreateInstance(type.IsInterface ? typeof(HashSet<UUID>) : type, avatarUuids.ToList())!;
+
             Type listType = typeof(List<>).MakeGenericType(typeof(UUID));
             IList list = (IList)Activator.CreateInstance(listType)!;
             foreach (UUID uuid in avatarUuids)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 namespace QuickSL.Core.Tests;
@@ -28,6 +29,11 @@ public class TeleportAndFetchTests : GridTest
         Assert.Contains("no region named 'Nowhere'", unknown.Message);
         Assert.True(moved.Success, moved.Message);
         Assert.Contains(ann.Session.GetNearbyAvatars(), a => a.Id == Probe.Dan);
+
+        // A machine whose culture writes decimals with a comma still reads the link's dots.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        var fractional = await dan.Session.TeleportToSlurlAsync("secondlife:///app/teleport/Test%20Harbor/130.25/127.75/22.5");
+        Assert.Contains("(130, 128, 23)", fractional.Message);
     }
 
     [Fact]
