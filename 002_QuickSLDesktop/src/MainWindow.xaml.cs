@@ -88,6 +88,7 @@ public partial class MainWindow : Window
             GroupSearchBox.Foreground = text;
             CurrentTargetText.Foreground = text;
             ConversationTitle.Foreground = text;
+            SetButtonTextColors(this, text);
         }
         catch { }
     }
@@ -279,7 +280,7 @@ public partial class MainWindow : Window
             {
                 // SetTextBlockColors walks the whole window, so it can override foregrounds set
                 // just before; the named controls are set again after it so they end with the
-                // theme text brush.
+                // theme text brush, and the balance and status texts with the accent.
                 SetTextBlockColors(this, textBrush, mutedBrush, accentBrush);
                 SetCheckBoxColors(this, textBrush);
                 SetButtonTextColors(this, textBrush);
@@ -294,6 +295,9 @@ public partial class MainWindow : Window
                 GroupSearchBox.Foreground = textBrush;
                 CurrentTargetText.Foreground = textBrush;
                 ConversationTitle.Foreground = textBrush;
+                TopBalanceText.Foreground = accentBrush;
+                HeaderStatusText.Foreground = accentBrush;
+                StatusText.Foreground = accentBrush;
             }
             catch { }
         }
@@ -416,8 +420,8 @@ public partial class MainWindow : Window
     private void ApplyTheme(string name, Color selected, Color unread, Color online, Color accent)
     {
         ResetThemeVisualOverrides();
-        // Light themes set dark foregrounds as local values on these controls; a dark theme does
-        // not set them again, so they are reset to light text here first.
+        // Light themes set dark foregrounds as local values on these controls and on every button;
+        // a dark theme does not set them again, so they are reset to light text here first.
         ResetTextForDarkTheme();
         SetTextBlockColors(this,
             BrushFrom(Color.FromRgb(232, 240, 247)),
@@ -679,6 +683,7 @@ public partial class MainWindow : Window
 
         var avatarId = _selectedTarget.Id;
         var targetName = _selectedTarget.DisplayName;
+        var payeeKey = _selectedTarget.Key;
 
         // Recent-IM targets store friends as "friend:<id>"; the prefix is removed so the payment
         // gets the bare avatar id. Other recent IMs fall through to the Friend check and are
@@ -707,12 +712,10 @@ public partial class MainWindow : Window
         {
             await _session.PayAvatarAsync(avatarId, dialog.Amount, dialog.Description);
             var confirmation = $"[{DateTime.Now:T}] Paid {targetName} L$ {dialog.Amount}";
-            // The key is read after the await; if the selection changes while the payment is
-            // pending, the line goes to the newly selected conversation, while ChatFeed still
-            // shows it.
-            AddConversationLine(_selectedTarget.Key, confirmation);
-            ChatFeed.Items.Add(confirmation);
-            ChatFeed.ScrollIntoView(confirmation);
+            // The payee's key is read before the await, so the line goes to the payee's
+            // conversation even if the selection changed while the payment was pending, and
+            // ChatFeed shows it only while that conversation is selected.
+            AddLineToConversationAndVisible(payeeKey, confirmation);
             // The cached balance is shown right away and a fresh one is requested, since the local
             // value may not yet include this payment.
             TopBalanceText.Text = _session.GetBalanceText();
