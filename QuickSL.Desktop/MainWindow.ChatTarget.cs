@@ -264,7 +264,7 @@ public partial class MainWindow : Window
         HorizontalAlignment = System.Windows.HorizontalAlignment.Right
     };
 
-    var debugGroupNoticeDialog = new CheckBox
+    var dialogDebugCheckBox = new CheckBox
     {
         Content = "Debug",
         Foreground = textBrush,
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         IsChecked = DebugCheckBox.IsChecked == true
     };
 
-    rightButtons.Children.Add(debugGroupNoticeDialog);
+    rightButtons.Children.Add(dialogDebugCheckBox);
     rightButtons.Children.Add(send);
 
     Grid.SetColumn(rightButtons, 1);

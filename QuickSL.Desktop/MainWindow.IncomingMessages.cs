@@ -534,8 +534,7 @@ namespace QuickSL.Desktop
                     {
                         // Nearby Chat is not selected here, so only its tab is created or marked
                         // unread. The line is still stored under LocalKey.
-                        var localTarget = new ChatTarget(ChatTargetType.Local, "local", "Nearby Chat");
-                        EnsureConversationTab(localTarget, true);
+                        EnsureConversationTab(new ChatTarget(ChatTargetType.Local, "local", "Nearby Chat"), true);
                     }
                 }
 
@@ -582,7 +581,7 @@ namespace QuickSL.Desktop
                 // Chat isn't open. The per-type cooldowns in PlayLocalObjectSound limit how often
                 // it repeats.
                 PlayLocalObjectSound(isObject);
-                var cleanFrom = BetterNames.KillLegacyName(from);
+                var cleanFrom = NameCleanup.StripLegacyParts(from);
                 cleanFrom = FormatNameWithLegacy(cleanFrom);
 
                 var local = new ChatTarget(ChatTargetType.Local, "local", cleanFrom);

@@ -94,7 +94,7 @@ public partial class MainWindow : Window
                 if (!_radarKnownNearbyAvatars.Add(avatar.Id))
                     continue;
 
-                AddLineToConversationAndVisible(LocalKey, $"[{DateTime.Now:T}] Radar: {FormatNameWithLegacy(BetterNames.KillLegacyName(avatar.Name))} is nearby.");
+                AddLineToConversationAndVisible(LocalKey, $"[{DateTime.Now:T}] Radar: {FormatNameWithLegacy(NameCleanup.StripLegacyParts(avatar.Name))} is nearby.");
             }
         }
         catch (Exception ex)
@@ -334,8 +334,7 @@ public partial class MainWindow : Window
 
             if (result.Success)
             {
-                var target = new ChatTarget(ChatTargetType.RecentIm, result.ShortSessionId, result.DisplayName);
-                SelectTarget(target);
+                SelectTarget(new ChatTarget(ChatTargetType.RecentIm, result.ShortSessionId, result.DisplayName));
             }
         }
         catch (Exception ex)
@@ -375,7 +374,7 @@ public partial class MainWindow : Window
 /// <summary>
 /// Name clean-up for names that may already carry a legacy handle.
 /// </summary>
-internal static class BetterNames
+internal static class NameCleanup
 {
     private static readonly Regex TrailingLegacyHandle = new(
         @"\s*\([a-z0-9_.\-]+\)\s*$",
@@ -385,7 +384,7 @@ internal static class BetterNames
     /// Drops a trailing legacy handle and a " Resident" last name: "Ann Lee (ann.lee)" gives "Ann
     /// Lee" and "Ann Resident" gives "Ann", so FormatNameWithLegacy then adds exactly one handle.
     /// </summary>
-    public static string KillLegacyName(string? name)
+    public static string StripLegacyParts(string? name)
     {
         var clean = TrailingLegacyHandle.Replace(name ?? "", "").Trim();
 
