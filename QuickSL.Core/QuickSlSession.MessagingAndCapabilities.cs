@@ -293,9 +293,8 @@ namespace QuickSL.Core
                 // which ignores nulls.
                 var currentSimulator = GetMemberValue(network, "CurrentSim") ?? GetMemberValue(network, "CurrentSimulator");
                 var caps = GetMemberValue(currentSimulator, "Caps") ?? GetMemberValue(currentSimulator, "Capabilities");
-                var loginData = network.LoginResponseData;
 
-                var seedUri = FindSeedCapabilityUri(network, currentSimulator, caps, loginData);
+                var seedUri = FindSeedCapabilityUri(network, currentSimulator, caps, network.LoginResponseData);
                 lines.Add("--- Seed capability probe ---");
                 if (seedUri == null)
                 {

@@ -122,10 +122,10 @@ public sealed partial class QuickSlSession
             List<string> lines = new();
             // Only ChatSessionRequest is asked for, so the seed response stays small. The lookup
             // lines are replayed to the status log afterwards.
-            Dictionary<string, string> caps2 = RequestSpecificSeedCapabilities(lines, seedUri, new[] { "ChatSessionRequest" });
+            Dictionary<string, string> seedCaps = RequestSpecificSeedCapabilities(lines, seedUri, new[] { "ChatSessionRequest" });
             foreach (string line in lines) StatusChanged?.Invoke("[party-debug] " + line);
 
-            if (caps2.TryGetValue("ChatSessionRequest", out string? value) && Uri.TryCreate(value, UriKind.Absolute, out Uri? uri))
+            if (seedCaps.TryGetValue("ChatSessionRequest", out string? value) && Uri.TryCreate(value, UriKind.Absolute, out Uri? uri))
             {
                 _chatSessionRequestUriText = uri.ToString();
                 return uri;
@@ -458,11 +458,11 @@ public sealed partial class QuickSlSession
     private static bool LooksLikePartySessionMethod(MethodInfo method)
     {
         string name = method.Name;
-        bool sessionName = name.Contains("Session", StringComparison.OrdinalIgnoreCase)
+        bool hasSessionLikeName = name.Contains("Session", StringComparison.OrdinalIgnoreCase)
             || name.Contains("Conference", StringComparison.OrdinalIgnoreCase)
             || name.Contains("Invite", StringComparison.OrdinalIgnoreCase);
 
-        return sessionName && method.GetParameters().Any(p => IsUuidCollectionType(p.ParameterType));
+        return hasSessionLikeName && method.GetParameters().Any(p => IsUuidCollectionType(p.ParameterType));
     }
 
     /// <summary>
