@@ -294,7 +294,7 @@ public partial class MainWindow : Window
 
     private ListBoxItem CreateTargetItem(ChatTarget target)
     {
-        var item = new ListBoxItem
+        return new ListBoxItem
         {
             Content = target.DisplayName,
             Tag = target,
@@ -305,8 +305,6 @@ public partial class MainWindow : Window
                 ? $"{target.Type}: {target.Id}"
                 : target.DisplayName
         };
-
-        return item;
     }
 
     /// <summary>
@@ -454,9 +452,7 @@ public partial class MainWindow : Window
             if (kvp.Value.Tag is not ChatTarget target)
                 continue;
 
-            var unread = target.HasUnread;
-
-            EnsureConversationTab(target, unread);
+            EnsureConversationTab(target, target.HasUnread);
         }
     }
 

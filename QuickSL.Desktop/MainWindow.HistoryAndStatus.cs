@@ -254,13 +254,13 @@ private static bool IsConversationTabPersistentlyClosed(string key)
         // Only the first 10 alphanumeric characters of the id (or of the key when no target is
         // known) are kept, so the name alone does not separate two conversations that share both
         // the sanitized name and that prefix.
-        var securePart = Regex.Replace(target?.Id ?? key ?? "conversation", "[^a-zA-Z0-9]+", "");
-        if (securePart.Length > 10)
-            securePart = securePart.Substring(0, 10);
-        if (string.IsNullOrWhiteSpace(securePart))
-            securePart = "local";
+        var idPart = Regex.Replace(target?.Id ?? key ?? "conversation", "[^a-zA-Z0-9]+", "");
+        if (idPart.Length > 10)
+            idPart = idPart.Substring(0, 10);
+        if (string.IsNullOrWhiteSpace(idPart))
+            idPart = "local";
 
-        return $"{safeName}__{typePrefix}_{securePart}.log";
+        return $"{safeName}__{typePrefix}_{idPart}.log";
     }
 
     /// <summary>
@@ -300,8 +300,7 @@ private static bool IsConversationTabPersistentlyClosed(string key)
 
         try
         {
-            var safeName = MakeSafeHistoryFileName(key);
-            var path = Path.Combine(ChatHistoryFolder, safeName);
+            var path = Path.Combine(ChatHistoryFolder, MakeSafeHistoryFileName(key));
 
             if (!File.Exists(path))
             {
@@ -361,8 +360,7 @@ private static bool IsConversationTabPersistentlyClosed(string key)
         {
             Directory.CreateDirectory(ChatHistoryFolder);
 
-            var safeName = MakeSafeHistoryFileName(key) ;
-            var path = Path.Combine(ChatHistoryFolder, safeName);
+            var path = Path.Combine(ChatHistoryFolder, MakeSafeHistoryFileName(key));
             File.AppendAllText(path, line + Environment.NewLine);
         }
         catch
