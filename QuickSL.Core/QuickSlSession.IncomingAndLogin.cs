@@ -724,7 +724,7 @@ public sealed partial class QuickSlSession
 
     public async Task<QuickWorldActionResult> SitOnWorldObjectAsync(QuickWorldObjectInfo obj)
     {
-        return await RunSitHandshakeTestAsync(obj).ConfigureAwait(false);
+        return await RunSitHandshakeAsync(obj).ConfigureAwait(false);
     }
 
     public Task<QuickWorldActionResult> TouchWorldObjectAsync(QuickWorldObjectInfo obj)

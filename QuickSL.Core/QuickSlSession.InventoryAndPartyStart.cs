@@ -681,8 +681,8 @@ public sealed partial class QuickSlSession
         if (avatarUuids.Count < 2)
             throw new ArgumentException("Party Chat needs at least two valid avatar UUIDs.", nameof(participantIds));
 
-        var tech = AvatarName ?? _client.Self.Name ?? "Tech";
-        var firstName = tech.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? tech;
+        var selfName = AvatarName ?? _client.Self.Name ?? "Tech";
+        var firstName = selfName.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? selfName;
         var displayName = "Conference Chat with " + firstName;
 
         return Task.Run(() =>

@@ -533,7 +533,7 @@ namespace QuickSL.Core
         private static IReadOnlyList<QuickInventoryItemInfo> ParseAisInventoryResponse(string body, string bucketName)
         {
             // The response is LLSD/XML, so read the maps directly.
-            var materialized = new Dictionary<string, QuickInventoryItemInfo>(StringComparer.OrdinalIgnoreCase);
+            var results = new Dictionary<string, QuickInventoryItemInfo>(StringComparer.OrdinalIgnoreCase);
 
             try
             {
@@ -558,7 +558,7 @@ namespace QuickSL.Core
                         var type = "AIS " + bucketName;
                         // Results are keyed by id, so if the same item appears at two depths the
                         // later map wins.
-                        materialized[itemId] = new QuickInventoryItemInfo(itemId, parentId, name, type, false, asset, description, extra);
+                        results[itemId] = new QuickInventoryItemInfo(itemId, parentId, name, type, false, asset, description, extra);
                         continue;
                     }
 
@@ -572,7 +572,7 @@ namespace QuickSL.Core
                         var defaultType = GetDirectLlsdMapValue(map, "type_default") ?? string.Empty;
                         var version = GetDirectLlsdMapValue(map, "version") ?? string.Empty;
                         var extra = "AISBucket: Folders\nAIS type_default: " + defaultType + "\nAIS version: " + version;
-                        materialized[categoryId] = new QuickInventoryItemInfo(categoryId, parentId, name, "AIS Folder", true, string.Empty, string.Empty, extra);
+                        results[categoryId] = new QuickInventoryItemInfo(categoryId, parentId, name, "AIS Folder", true, string.Empty, string.Empty, extra);
                     }
                 }
             }
@@ -581,7 +581,7 @@ namespace QuickSL.Core
                 return Array.Empty<QuickInventoryItemInfo>();
             }
 
-            return materialized.Values.ToList();
+            return results.Values.ToList();
         }
 
         private static string BuildAisExtra(XElement map, string bucketName)

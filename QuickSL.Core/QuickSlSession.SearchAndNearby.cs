@@ -635,7 +635,7 @@ namespace QuickSL.Core
             // when that is positive.
             if (distance <= 0 && cached != null && cached.DistanceMeters > 0)
                 distance = cached.DistanceMeters;
-            var name2 = name.ToLowerInvariant();
+            var nameLower = name.ToLowerInvariant();
             var technicalType = GetObjectTechnicalType(entry, typeName);
             if (string.IsNullOrWhiteSpace(technicalType) && cached != null)
                 technicalType = cached.TechnicalType;
@@ -644,11 +644,11 @@ namespace QuickSL.Core
             // object is marked interactive.
             var looksInteractive = LooksLikeUuid(normalizedUuid)
                 || hasSitTarget
-                || name2.Contains("sit") || name2.Contains("chair") || name2.Contains("seat")
-                || name2.Contains("bench") || name2.Contains("stool") || name2.Contains("couch") || name2.Contains("sofa")
-                || name2.Contains("vehicle") || name2.Contains("car") || name2.Contains("truck")
-                || name2.Contains("bike") || name2.Contains("boat") || name2.Contains("plane")
-                || name2.Contains("ride") || name2.Contains("driver") || name2.Contains("passenger");
+                || nameLower.Contains("sit") || nameLower.Contains("chair") || nameLower.Contains("seat")
+                || nameLower.Contains("bench") || nameLower.Contains("stool") || nameLower.Contains("couch") || nameLower.Contains("sofa")
+                || nameLower.Contains("vehicle") || nameLower.Contains("car") || nameLower.Contains("truck")
+                || nameLower.Contains("bike") || nameLower.Contains("boat") || nameLower.Contains("plane")
+                || nameLower.Contains("ride") || nameLower.Contains("driver") || nameLower.Contains("passenger");
 
             var meshAware = technicalType.Contains("Mesh", StringComparison.OrdinalIgnoreCase)
                 || technicalType.Contains("Sculpt", StringComparison.OrdinalIgnoreCase)

@@ -58,8 +58,7 @@ public sealed partial class QuickSlSession
             {
                 LogGrabMethodDiagnosticsOnce();
 
-                var targetUuid = TryMakeUuid(uuid);
-                if (targetUuid is not UUID target)
+                if (TryMakeUuid(uuid) is not UUID target)
                 {
                     error = "invalid UUID/key";
                     return false;
@@ -418,8 +417,7 @@ public sealed partial class QuickSlSession
 
             try
             {
-                var parsed = TryMakeUuid(uuid);
-                if (parsed is null)
+                if (TryMakeUuid(uuid) is null)
                 {
                     error = "invalid UUID/key";
                     return false;
@@ -584,8 +582,7 @@ public sealed partial class QuickSlSession
 
             try
             {
-                var parsed = TryMakeUuid(uuid);
-                if (parsed is not UUID targetId)
+                if (TryMakeUuid(uuid) is not UUID targetId)
                 {
                     error = "invalid UUID/key";
                     return false;
@@ -627,8 +624,7 @@ public sealed partial class QuickSlSession
 
             try
             {
-                var parsed = TryMakeUuid(uuid);
-                if (parsed is not UUID targetId)
+                if (TryMakeUuid(uuid) is not UUID targetId)
                 {
                     error = "invalid UUID/key";
                     return false;
@@ -698,8 +694,7 @@ public sealed partial class QuickSlSession
         {
             try
             {
-                var parsed = TryMakeUuid(uuid);
-                if (parsed is not UUID targetId)
+                if (TryMakeUuid(uuid) is not UUID targetId)
                 {
                     return false;
                 }
@@ -913,12 +908,12 @@ public sealed partial class QuickSlSession
                 return value;
             }
 
-            if (targetType == typeof(byte[]) && value is string s1)
+            if (targetType == typeof(byte[]) && value is string bytesText)
             {
-                return Encoding.UTF8.GetBytes(s1);
+                return Encoding.UTF8.GetBytes(bytesText);
             }
 
-            if (targetType == typeof(UUID) && value is string s2 && UUID.TryParse(s2, out var parsedUuid))
+            if (targetType == typeof(UUID) && value is string uuidText && UUID.TryParse(uuidText, out var parsedUuid))
             {
                 return parsedUuid;
             }

@@ -12,11 +12,11 @@ public sealed partial class QuickSlSession
     /// <summary>
     /// Non-blocking sit handshake.
     ///
-    /// InventoryManager.RequestSit() already queues the RequestSit packet, so this sends
+    /// AgentManager.RequestSit() already queues the RequestSit packet, so this sends
     /// RequestSit once, schedules one AgentSit fallback and watches for AvatarSitResponse.
     /// No raw AgentSit packet is sent and no retry is made.
     /// </summary>
-    private Task<QuickWorldActionResult> RunSitHandshakeTestAsync(QuickWorldObjectInfo obj)
+    private Task<QuickWorldActionResult> RunSitHandshakeAsync(QuickWorldObjectInfo obj)
     {
         if (obj is null)
             return Task.FromResult(new QuickWorldActionResult(false, "No object was selected."));
