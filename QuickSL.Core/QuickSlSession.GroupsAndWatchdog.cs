@@ -239,11 +239,11 @@ public sealed partial class QuickSlSession
         if (entry == null || entry is string)
             return;
 
-        var id = GetStaticStringMember(entry, "UUID", "ID", "Id", "AgentID", "AgentId", "BuddyID", "BuddyId");
+        var id = GetStringMember(entry, "UUID", "ID", "Id", "AgentID", "AgentId", "BuddyID", "BuddyId");
         if (!LooksLikeUuid(id) || results.ContainsKey(id!))
             return;
 
-        var name = CleanDisplayName(GetStaticStringMember(entry, "Name", "DisplayName", "FullName", "FriendName"));
+        var name = CleanDisplayName(GetStringMember(entry, "Name", "DisplayName", "FullName", "FriendName"));
         results[id!] = new QuickFriendInfo(id!, string.IsNullOrWhiteSpace(name) ? id! : name, HasTruthyMember(entry, "IsOnline", "Online"));
     }
 
@@ -263,7 +263,7 @@ public sealed partial class QuickSlSession
     /// </summary>
     private static bool HasWorldObjectShape(object entry)
     {
-        return GetStaticMemberValue(entry, "LocalID") != null && GetStaticMemberValue(entry, "Position") != null;
+        return GetMemberValue(entry, "LocalID") != null && GetMemberValue(entry, "Position") != null;
     }
 
     /// <summary>
@@ -296,7 +296,7 @@ public sealed partial class QuickSlSession
     {
         try
         {
-            if (!IsNetworkConnected || GetStaticMemberValue(entry, "Position") is not Vector3 position)
+            if (!IsNetworkConnected || GetMemberValue(entry, "Position") is not Vector3 position)
                 return 0;
 
             return Vector3.Distance(position, _client.Self.SimPosition);
@@ -309,7 +309,7 @@ public sealed partial class QuickSlSession
 
     private static string GetObjectTechnicalType(object entry, string typeName)
     {
-        var declared = GetStaticStringMember(entry, "PrimType", "ObjectType", "Type", "PCode");
+        var declared = GetStringMember(entry, "PrimType", "ObjectType", "Type", "PCode");
         if (!string.IsNullOrWhiteSpace(declared))
             return declared;
 
@@ -328,7 +328,7 @@ public sealed partial class QuickSlSession
     {
         foreach (var name in names)
         {
-            var value = GetStaticMemberValue(entry, name);
+            var value = GetMemberValue(entry, name);
             if (value == null)
                 continue;
             if (value is string text && (string.IsNullOrWhiteSpace(text) || text.Trim() == "0" || text.Trim().Equals("false", StringComparison.OrdinalIgnoreCase)))

@@ -595,6 +595,10 @@ public sealed partial class QuickSlSession
         return false;
     }
 
+    /// <summary>
+    /// Returns null when the member is missing, is an indexed property, or throws on read. Only
+    /// public instance members are searched.
+    /// </summary>
     private static object? GetMemberValue(object? source, string name)
     {
         if (source == null) return null;

@@ -60,12 +60,12 @@ public sealed partial class QuickSlSession
     {
         // Each field falls back to the cached item when the source is null or has no matching
         // member. The member names are tried in the order listed.
-        var name = GetStaticStringMember(source, "Name", "ItemName", "DisplayName") ?? fallback.Name;
-        var id = GetStaticStringMember(source, "UUID", "ID", "ItemID", "ItemId") ?? fallback.Id;
-        var parentId = GetStaticStringMember(source, "ParentUUID", "ParentID", "ParentId", "ParentFolderID") ?? fallback.ParentId;
-        var assetId = GetStaticStringMember(source, "AssetUUID", "AssetID", "AssetId") ?? fallback.AssetId;
-        var description = GetStaticStringMember(source, "Description") ?? fallback.Description;
-        var type = GetStaticStringMember(source, "InventoryType", "AssetType", "Type", "FolderType") ?? fallback.Type;
+        var name = GetStringMember(source, "Name", "ItemName", "DisplayName") ?? fallback.Name;
+        var id = GetStringMember(source, "UUID", "ID", "ItemID", "ItemId") ?? fallback.Id;
+        var parentId = GetStringMember(source, "ParentUUID", "ParentID", "ParentId", "ParentFolderID") ?? fallback.ParentId;
+        var assetId = GetStringMember(source, "AssetUUID", "AssetID", "AssetId") ?? fallback.AssetId;
+        var description = GetStringMember(source, "Description") ?? fallback.Description;
+        var type = GetStringMember(source, "InventoryType", "AssetType", "Type", "FolderType") ?? fallback.Type;
 
         var itemDetails = new List<string>();
 
@@ -75,7 +75,7 @@ public sealed partial class QuickSlSession
                     "CreationDate", "CreatorID", "OwnerID", "GroupID"
                  })
         {
-            var value = GetStaticStringMember(source, memberName);
+            var value = GetStringMember(source, memberName);
             if (!string.IsNullOrWhiteSpace(value))
                 itemDetails.Add(memberName + ": " + value);
         }
@@ -533,10 +533,10 @@ public sealed partial class QuickSlSession
             return;
         }
 
-        var name = GetStaticStringMember(source, "Name", "FolderName", "ItemName", "DisplayName", "PreferredName");
-        var id = GetStaticStringMember(source, "UUID", "ID", "ItemID", "ItemId", "FolderID", "FolderId", "AssetUUID", "AssetID", "AssetId");
-        var parentId = GetStaticStringMember(source, "ParentUUID", "ParentID", "ParentId", "ParentFolderID", "ParentFolderId", "ParentFolderUUID") ?? "";
-        var inventoryTypeName = GetStaticStringMember(source, "InventoryType", "AssetType", "Type", "FolderType") ?? type.Name;
+        var name = GetStringMember(source, "Name", "FolderName", "ItemName", "DisplayName", "PreferredName");
+        var id = GetStringMember(source, "UUID", "ID", "ItemID", "ItemId", "FolderID", "FolderId", "AssetUUID", "AssetID", "AssetId");
+        var parentId = GetStringMember(source, "ParentUUID", "ParentID", "ParentId", "ParentFolderID", "ParentFolderId", "ParentFolderUUID") ?? "";
+        var inventoryTypeName = GetStringMember(source, "InventoryType", "AssetType", "Type", "FolderType") ?? type.Name;
 
         var isFolder =
             typeName.Contains("Folder", StringComparison.OrdinalIgnoreCase) ||

@@ -307,8 +307,8 @@ namespace QuickSL.Core
             // Falls back to the asset type, then to the CLR type name, so Type is never blank.
             if (string.IsNullOrWhiteSpace(type))
                 type = item.AssetType.ToString();
-            var description = GetStaticStringMember(item, "Description") ?? string.Empty;
-            var asset = GetStaticStringMember(item, "AssetUUID", "AssetID", "AssetId") ?? string.Empty;
+            var description = GetStringMember(item, "Description") ?? string.Empty;
+            var asset = GetStringMember(item, "AssetUUID", "AssetID", "AssetId") ?? string.Empty;
             results[item.UUID.ToString()] = new QuickInventoryItemInfo(
                 item.UUID.ToString(),
                 item.ParentUUID == UUID.Zero ? "" : item.ParentUUID.ToString(),
@@ -329,7 +329,7 @@ namespace QuickSL.Core
             var rows = new List<string>();
             foreach (var name in new[] { "AssetType", "InventoryType", "CreatorID", "OwnerID", "GroupID", "Permissions", "SalePrice", "Flags", "CreationDate" })
             {
-                var value = GetStaticStringMember(item, name);
+                var value = GetStringMember(item, name);
                 if (!string.IsNullOrWhiteSpace(value))
                     rows.Add(name + ": " + value);
             }

@@ -209,7 +209,7 @@ namespace QuickSL.Core
 
             foreach (var memberName in new[] { "MatchedPeople", "People", "Matches", "Results", "Reply" })
             {
-                var value = GetStaticMemberValue(args, memberName);
+                var value = GetMemberValue(args, memberName);
                 if (value != null)
                     HarvestPeopleSearchCollection(value, results);
             }
@@ -257,13 +257,13 @@ namespace QuickSL.Core
             if (entry == null || entry is string)
                 return;
 
-            var id = GetStaticStringMember(entry, "AgentID", "AgentId", "AvatarID", "AvatarId", "ID", "Id", "UUID", "Uuid");
+            var id = GetStringMember(entry, "AgentID", "AgentId", "AvatarID", "AvatarId", "ID", "Id", "UUID", "Uuid");
             if (!LooksLikeUuid(id))
                 return;
 
-            var first = GetStaticStringMember(entry, "FirstName", "First", "GivenName");
-            var last = GetStaticStringMember(entry, "LastName", "Last", "Surname");
-            var name = GetStaticStringMember(entry, "DisplayName", "Name", "AvatarName", "LegacyName", "Username", "UserName");
+            var first = GetStringMember(entry, "FirstName", "First", "GivenName");
+            var last = GetStringMember(entry, "LastName", "Last", "Surname");
+            var name = GetStringMember(entry, "DisplayName", "Name", "AvatarName", "LegacyName", "Username", "UserName");
             if (string.IsNullOrWhiteSpace(name))
                 name = string.Join(" ", new[] { first, last }.Where(x => !string.IsNullOrWhiteSpace(x))).Trim();
             if (string.IsNullOrWhiteSpace(name))
@@ -273,38 +273,13 @@ namespace QuickSL.Core
         }
 
         /// <summary>
-        /// Returns null when the member is missing, is an indexed property, or throws on read. Only
-        /// public instance members are searched.
-        /// </summary>
-        private static object? GetStaticMemberValue(object source, string name)
-        {
-            if (source == null)
-                return null;
-
-            var type = source.GetType();
-            var prop = type.GetProperty(name, BindingFlags.Instance | BindingFlags.Public);
-            if (prop != null && prop.GetIndexParameters().Length == 0)
-            {
-                try { return prop.GetValue(source); } catch { }
-            }
-
-            var field = type.GetField(name, BindingFlags.Instance | BindingFlags.Public);
-            if (field != null)
-            {
-                try { return field.GetValue(source); } catch { }
-            }
-
-            return null;
-        }
-
-        /// <summary>
         /// Names that are blank or look like a UUID are rejected at each step. The top-level
         /// members are tried first, then the same names on nested property objects. Returns an
         /// empty string when nothing qualifies.
         /// </summary>
         private static string GetObjectDisplayName(object entry)
         {
-            var name = GetStaticStringMember(entry, "ObjectName", "Name", "LocalName");
+            var name = GetStringMember(entry, "ObjectName", "Name", "LocalName");
             name = CleanDisplayName(name ?? string.Empty);
             if (!string.IsNullOrWhiteSpace(name) && !LooksLikeUuid(name))
                 return name;
@@ -315,7 +290,7 @@ namespace QuickSL.Core
                 if (value == null)
                     continue;
 
-                name = GetStaticStringMember(value, "Name", "ObjectName", "LocalName");
+                name = GetStringMember(value, "Name", "ObjectName", "LocalName");
                 name = CleanDisplayName(name ?? string.Empty);
                 if (!string.IsNullOrWhiteSpace(name) && !LooksLikeUuid(name))
                     return name;
@@ -326,7 +301,7 @@ namespace QuickSL.Core
 
         private static string GetObjectDescription(object entry)
         {
-            var description = GetStaticStringMember(entry, "Description", "Desc", "ObjectDescription", "ItemDescription");
+            var description = GetStringMember(entry, "Description", "Desc", "ObjectDescription", "ItemDescription");
             description = CleanDisplayName(description ?? string.Empty);
             if (!string.IsNullOrWhiteSpace(description) && !LooksLikeUuid(description))
                 return description;
@@ -337,7 +312,7 @@ namespace QuickSL.Core
                 if (value == null)
                     continue;
 
-                description = GetStaticStringMember(value, "Description", "Desc", "ObjectDescription", "ItemDescription");
+                description = GetStringMember(value, "Description", "Desc", "ObjectDescription", "ItemDescription");
                 description = CleanDisplayName(description ?? string.Empty);
                 if (!string.IsNullOrWhiteSpace(description) && !LooksLikeUuid(description))
                     return description;
@@ -350,11 +325,11 @@ namespace QuickSL.Core
         /// Returns the first member, in the given order, whose ToString is not blank. A member that
         /// exists but holds a blank value does not stop the search.
         /// </summary>
-        private static string? GetStaticStringMember(object source, params string[] names)
+        private static string? GetStringMember(object source, params string[] names)
         {
             foreach (var name in names)
             {
-                var value = GetStaticMemberValue(source, name);
+                var value = GetMemberValue(source, name);
                 if (value == null)
                     continue;
 
@@ -510,12 +485,12 @@ namespace QuickSL.Core
             if (entry == null || entry is string)
                 return;
 
-            var id = GetStaticStringMember(entry, "ID", "Id", "UUID", "Uuid", "AgentID", "AgentId", "AvatarID", "AvatarId");
+            var id = GetStringMember(entry, "ID", "Id", "UUID", "Uuid", "AgentID", "AgentId", "AvatarID", "AvatarId");
             // The user's own agent id is excluded from the nearby list.
             if (!LooksLikeUuid(id) || IsSelfAgentId(id))
                 return;
 
-            var name = GetStaticStringMember(entry, "Name", "AvatarName", "DisplayName", "LegacyName", "Username", "UserName", "LocalName");
+            var name = GetStringMember(entry, "Name", "AvatarName", "DisplayName", "LegacyName", "Username", "UserName", "LocalName");
             // A blank or UUID-shaped name falls back to the matching friend's name, and then to
             // the id.
             if (string.IsNullOrWhiteSpace(name) || LooksLikeUuid(name))
@@ -610,8 +585,8 @@ namespace QuickSL.Core
             if (!isObjectLike)
                 return;
 
-            var uuid = GetStaticStringMember(entry, "UUID", "Uuid", "ObjectID", "ObjectId", "FullID", "FullId", "ID", "Id");
-            var localId = GetStaticStringMember(entry, "LocalID", "LocalId", "LocalIdCode", "LocalIDCode", "LocalIDNumber", "LocalIdNumber");
+            var uuid = GetStringMember(entry, "UUID", "Uuid", "ObjectID", "ObjectId", "FullID", "FullId", "ID", "Id");
+            var localId = GetStringMember(entry, "LocalID", "LocalId", "LocalIdCode", "LocalIDCode", "LocalIDNumber", "LocalIdNumber");
             if (!LooksLikeUuid(uuid ?? string.Empty))
                 return;
 

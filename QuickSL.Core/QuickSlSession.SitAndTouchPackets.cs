@@ -843,7 +843,7 @@ public sealed partial class QuickSlSession
             // the walk and returns false without throwing.
             for (var i = 0; i < parts.Length - 1; i++)
             {
-                current = GetStaticMemberValue(current, parts[i]);
+                current = GetMemberValue(current, parts[i]);
                 if (current is Array arr)
                 {
                     current = arr.Length > 0 ? arr.GetValue(0) : null;

@@ -484,9 +484,9 @@ public sealed partial class QuickSlSession
         if (LooksLikeAvatarObject(entry, typeName))
             return;
 
-        string id = GetStaticStringMember(entry,
+        string id = GetStringMember(entry,
             "UUID", "Uuid", "ObjectID", "ObjectId", "FullID", "FullId", "ID", "Id");
-        string localId = GetStaticStringMember(entry,
+        string localId = GetStringMember(entry,
             "LocalID", "LocalId", "LocalIdCode", "LocalIDCode", "LocalIDNumber", "LocalIdNumber");
 
         // An entry needs at least one of a UUID or a local id to be cached. Avatars and bare
